@@ -1,0 +1,256 @@
+#!/usr/bin/env python3
+"""STAND-IN for TallyPrime (a host program that is not rebuilt here).
+
+A small HTTP server on a loopback port that answers Tally's XML-over-HTTP interface
+generically from an in-memory store of companies loaded from a seed file
+(stubs/tally-seed.xml). The store is Tally's own XML: each company holds its masters and
+vouchers as the elements Tally imports and exports.
+
+  Export Collection  objects of the collection's TYPE for SVCURRENTCOMPANY (or the desktop's
+                     current company), narrowed by FILTERS formulas, with COMPUTE fields
+  Export Function    $$LicenseInfo:<SerialNumber|RemoteSerialNumber>
+  Export Data        "List of Companies", or a TDL report whose FIELDs SET formulas
+  Import             TALLYMESSAGE objects created, altered (ACTION="Alter") or deleted
+                     (ACTION="Delete"), answered with Tally's RESPONSE counts
+A company that is not open answers "Could not set 'SVCurrentCompany' ...".
+
+Usage: python3 stubs/tally_standin.py [--port 9000] [--seed stubs/tally-seed.xml]
+"""
+import argparse
+import os
+import re
+import threading
+import xml.etree.ElementTree as ET
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from xml.sax.saxutils import escape
+
+BUILT_IN = {"LIST OF COMPANIES": "COMPANY"}
+VOUCHER_REFERENCES = {"LEDGERNAME": "LEDGER", "PARTYLEDGERNAME": "LEDGER", "STOCKITEMNAME": "STOCKITEM"}
+
+
+class TallyError(Exception):
+    pass
+
+
+def text(element, tag):
+    child = element.find(tag) if element is not None else None
+    return (child.text or "").strip() if child is not None else ""
+
+
+def object_name(element):
+    return (element.get("NAME") or text(element, "NAME")).strip()
+
+
+def same(left, right):
+    return (left or "").strip().lower() == (right or "").strip().lower()
+
+
+class Store:
+    def __init__(self, seed_path):
+        root = ET.parse(seed_path).getroot()
+        self.lock = threading.Lock()
+        self.licence = root.find("LICENCE")
+        self.companies = root.findall("COMPANY")
+
+    def company(self, name):
+        if not name:
+            current = [c for c in self.companies if c.get("CURRENT") == "Yes" and c.get("OPEN") == "Yes"]
+            if not current:
+                raise TallyError("No company is open in TallyPrime.")
+            return current[0]
+        for company in self.companies:
+            if company.get("NAME") == name.strip() and company.get("OPEN") == "Yes":
+                return company
+        raise TallyError("Could not set 'SVCurrentCompany' to '%s'." % name)
+
+    def open_companies(self):
+        return [c for c in self.companies if c.get("OPEN") == "Yes"]
+
+    def licence_info(self, parameter):
+        key = re.sub(r"\s+", "", parameter or "").upper()
+        return (self.licence.get(key) or "") if self.licence is not None else ""
+
+
+class Request:
+    def __init__(self, store, body):
+        self.store = store
+        self.root = ET.fromstring(body)
+        self.kind = text(self.root.find("HEADER"), "TALLYREQUEST").lower()
+        self.type = text(self.root.find("HEADER"), "TYPE").lower()
+        self.id = text(self.root.find("HEADER"), "ID")
+        statics = self.root.find(".//STATICVARIABLES")
+        self.variables = {child.tag.upper(): (child.text or "").strip() for child in (statics if statics is not None else [])}
+        self.tdl = self.root.find(".//TDLMESSAGE")
+
+    def variable(self, name):
+        name = name.upper()
+        if name == "SVCURRENTCOMPANY":
+            return self.variables.get(name) or self.store.company(None).get("NAME")
+        return self.variables.get(name, "")
+
+    def definition(self, tag, name):
+        for element in (self.tdl if self.tdl is not None else []):
+            if element.tag == tag and same(element.get("NAME"), name):
+                return element
+        return None
+
+    def value(self, formula, obj):
+        formula = formula.strip()
+        if formula.startswith("##"):
+            return self.variable(formula[2:])
+        if formula.startswith('"') and formula.endswith('"'):
+            return formula[1:-1]
+        if formula.upper().startswith("$$LICENSEINFO:"):
+            return self.store.licence_info(formula.split(":", 1)[1])
+        if formula.startswith("$"):
+            field = formula[1:].upper()
+            return object_name(obj) if field == "NAME" else text(obj, field)
+        return formula
+
+    def holds(self, formula, obj):
+        match = re.match(r"^\$\$IsEqual:([^:]+):(.+)$", formula.strip(), re.I) or re.match(r"^(.+?)\s*=\s*(.+)$", formula.strip())
+        if not match:
+            raise TallyError("Unsupported formula: " + formula)
+        return same(self.value(match.group(1), obj), self.value(match.group(2), obj))
+
+    def answer(self):
+        if self.kind.startswith("import"):
+            return self.import_data()
+        try:
+            if self.type == "collection":
+                data = "<COLLECTION>%s</COLLECTION>" % "".join(self.collection())
+            elif self.type == "function":
+                data = self.function()
+            elif self.type == "data":
+                return "<ENVELOPE>%s</ENVELOPE>" % self.report()
+            else:
+                raise TallyError("Unknown Request, cannot be processed")
+        except TallyError as error:
+            return ("<ENVELOPE><HEADER><VERSION>1</VERSION><STATUS>0</STATUS></HEADER><BODY><DATA>"
+                    "<LINEERROR>%s</LINEERROR></DATA></BODY></ENVELOPE>" % escape(str(error)))
+        return ("<ENVELOPE><HEADER><VERSION>1</VERSION><STATUS>1</STATUS></HEADER><BODY><DESC></DESC>"
+                "<DATA>%s</DATA></BODY></ENVELOPE>" % data)
+
+    def collection(self):
+        definition = self.definition("COLLECTION", self.id)
+        object_type = text(definition, "TYPE").upper() if definition is not None else BUILT_IN.get(self.id.upper(), self.id.upper())
+        if object_type == "COMPANY":
+            objects = [self.company_object(company) for company in self.store.open_companies()]
+        else:
+            objects = list(self.store.company(self.variables.get("SVCURRENTCOMPANY")).findall(object_type))
+        if definition is not None:
+            for name in ",".join(f.text or "" for f in definition.findall("FILTERS")).split(","):
+                formula = self.definition("SYSTEM", name.strip()) if name.strip() else None
+                if formula is not None:
+                    objects = [obj for obj in objects if self.holds(formula.text or "", obj)]
+        rendered = []
+        for obj in objects:
+            copy = ET.fromstring(ET.tostring(obj))
+            for compute in (definition.findall("COMPUTE") if definition is not None else []):
+                field, formula = (compute.text or "").split(":", 1)
+                ET.SubElement(copy, re.sub(r"\s+", "", field).upper()).text = self.value(formula, obj)
+            rendered.append(ET.tostring(copy, encoding="unicode"))
+        return rendered
+
+    def company_object(self, company):
+        element = ET.Element("COMPANY", NAME=company.get("NAME"))
+        ET.SubElement(element, "NAME").text = company.get("NAME")
+        return element
+
+    def function(self):
+        if not same(self.id, "$$LicenseInfo"):
+            raise TallyError("Function '%s' does not exist." % self.id)
+        parameter = text(self.root.find(".//FUNCPARAMLIST"), "PARAM")
+        return '<RESULT TYPE="String">%s</RESULT>' % escape(self.store.licence_info(parameter))
+
+    def report(self):
+        if same(self.id, "List of Companies"):
+            return "".join(ET.tostring(self.company_object(c), encoding="unicode") for c in self.store.open_companies())
+        if self.definition("REPORT", self.id) is None:
+            raise TallyError("Report '%s' does not exist." % self.id)
+        fields = []
+        for field in self.tdl.findall("FIELD"):
+            tag = text(field, "XMLTAG") or field.get("NAME").upper()
+            fields.append("<%s>%s</%s>" % (tag, escape(self.value(text(field, "SET"), None)), tag))
+        return "".join(fields)
+
+    def import_data(self):
+        counts = {"CREATED": 0, "ALTERED": 0, "DELETED": 0, "ERRORS": 0}
+        errors = []
+        try:
+            company = self.store.company(self.variables.get("SVCURRENTCOMPANY"))
+        except TallyError as error:
+            company, errors = None, [str(error)]
+        for message in (self.root.iter("TALLYMESSAGE") if company is not None else []):
+            for obj in message:
+                try:
+                    counts[self.apply(company, obj)] += 1
+                except TallyError as error:
+                    counts["ERRORS"] += 1
+                    errors.append(str(error))
+        return ("<RESPONSE>%s<LASTVCHID>0</LASTVCHID><LASTMID>0</LASTMID><COMBINED>0</COMBINED><IGNORED>0</IGNORED>"
+                "<CANCELLED>0</CANCELLED><EXCEPTIONS>0</EXCEPTIONS>%s</RESPONSE>" % (
+                    "".join("<%s>%d</%s>" % (key, value, key) for key, value in counts.items()),
+                    "".join("<LINEERROR>%s</LINEERROR>" % escape(error) for error in errors)))
+
+    def apply(self, company, obj):
+        action = (obj.get("ACTION") or "").lower()
+        name = object_name(obj)
+        existing = [o for o in company.findall(obj.tag) if obj.tag != "VOUCHER" and name and same(object_name(o), name)]
+        if action == "delete":
+            if not existing:
+                raise TallyError("%s '%s' does not exist!" % (obj.tag.title(), name))
+            company.remove(existing[0])
+            return "DELETED"
+        if action == "alter" and not existing:
+            raise TallyError("%s '%s' does not exist!" % (obj.tag.title(), name))
+        if action == "create" and existing:
+            raise TallyError("%s '%s' already exists!" % (obj.tag.title(), name))
+        if obj.tag == "VOUCHER":
+            for element in obj.iter():
+                wanted = VOUCHER_REFERENCES.get(element.tag)
+                reference = (element.text or "").strip()
+                if wanted and reference and not any(same(object_name(o), reference) for o in company.findall(wanted)):
+                    raise TallyError("%s '%s' does not exist!" % (wanted.title().replace("Stockitem", "Stock Item"), reference))
+        stored = ET.fromstring(ET.tostring(obj))
+        stored.attrib.pop("ACTION", None)
+        if existing:
+            company.remove(existing[0])
+        company.append(stored)
+        return "ALTERED" if existing else "CREATED"
+
+
+class Handler(BaseHTTPRequestHandler):
+    store = None
+
+    def do_POST(self):
+        body = self.rfile.read(int(self.headers.get("Content-Length") or 0)).decode("utf-8-sig", "replace")
+        try:
+            with self.store.lock:
+                answer = Request(self.store, body).answer()
+        except ET.ParseError:
+            answer = "<RESPONSE>Unknown Request, cannot be processed</RESPONSE>"
+        data = answer.encode("utf-8")
+        self.send_response(200)
+        self.send_header("Content-Type", "text/xml; charset=utf-8")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def log_message(self, format, *args):
+        pass
+
+
+def main():
+    parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
+    parser.add_argument("--port", type=int, default=int(os.environ.get("TALLY_PORT", "9000")))
+    parser.add_argument("--seed", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "tally-seed.xml"))
+    args = parser.parse_args()
+    Handler.store = Store(args.seed)
+    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
+    print("Tally stand-in listening on http://127.0.0.1:%d/" % args.port, flush=True)
+    server.serve_forever()
+
+
+if __name__ == "__main__":
+    main()
