@@ -11,7 +11,11 @@ vouchers as the elements Tally imports and exports.
   Export Function    $$LicenseInfo:<SerialNumber|RemoteSerialNumber>
   Export Data        "List of Companies", or a TDL report whose FIELDs SET formulas
   Import             TALLYMESSAGE objects created, altered (ACTION="Alter") or deleted
-                     (ACTION="Delete"), answered with Tally's RESPONSE counts
+                     (ACTION="Delete"), answered with Tally's RESPONSE counts; masters are
+                     found by name, vouchers by MASTERID or GUID, and every voucher gets
+                     Tally's MASTERID, GUID and a new ALTERID; a voucher naming a ledger or
+                     stock item the company lacks is rejected
+  SVFROMDATE/SVTODATE narrow a VOUCHER collection to the period (DATE, yyyymmdd)
 A company that is not open answers "Could not set 'SVCurrentCompany' ...".
 
 Usage: python3 stubs/tally_standin.py [--port 9000] [--seed stubs/tally-seed.xml]
@@ -20,6 +24,7 @@ import argparse
 import os
 import re
 import threading
+import uuid
 import xml.etree.ElementTree as ET
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from xml.sax.saxutils import escape
@@ -51,6 +56,23 @@ class Store:
         self.lock = threading.Lock()
         self.licence = root.find("LICENCE")
         self.companies = root.findall("COMPANY")
+        self.last_id = 0
+        for voucher in root.iter("VOUCHER"):
+            self.identify(voucher, loading=True)
+
+    def identify(self, voucher, existing=None, loading=False):
+        """Gives a voucher Tally's MASTERID and GUID (kept on alter) and a new ALTERID."""
+        for tag in ("MASTERID", "GUID", "ALTERID"):
+            value = text(voucher, tag) if loading else text(existing, tag) if tag != "ALTERID" else ""
+            if not value:
+                self.last_id += 1
+                value = "%s-%08x" % (uuid.uuid4(), self.last_id) if tag == "GUID" else str(self.last_id)
+            elif value.isdigit():
+                self.last_id = max(self.last_id, int(value))
+            element = voucher.find(tag)
+            if element is None:
+                element = ET.SubElement(voucher, tag)
+            element.text = value
 
     def company(self, name):
         if not name:
@@ -138,6 +160,9 @@ class Request:
             objects = [self.company_object(company) for company in self.store.open_companies()]
         else:
             objects = list(self.store.company(self.variables.get("SVCURRENTCOMPANY")).findall(object_type))
+            first, last = self.variables.get("SVFROMDATE"), self.variables.get("SVTODATE")
+            if object_type == "VOUCHER" and (first or last):
+                objects = [v for v in objects if (first or "0") <= text(v, "DATE") <= (last or "99999999")]
         if definition is not None:
             for name in ",".join(f.text or "" for f in definition.findall("FILTERS")).split(","):
                 formula = self.definition("SYSTEM", name.strip()) if name.strip() else None
@@ -196,14 +221,20 @@ class Request:
     def apply(self, company, obj):
         action = (obj.get("ACTION") or "").lower()
         name = object_name(obj)
-        existing = [o for o in company.findall(obj.tag) if obj.tag != "VOUCHER" and name and same(object_name(o), name)]
+        if obj.tag == "VOUCHER":
+            wanted = [(tag, text(obj, tag) or obj.get(tag)) for tag in ("MASTERID", "GUID")]
+            existing = [o for o in company.findall("VOUCHER") if action in ("alter", "delete") and any(
+                value and text(o, tag) == value.strip() for tag, value in wanted)]
+            name = "with master ID %s" % (wanted[0][1] or wanted[1][1] or "")
+        else:
+            existing = [o for o in company.findall(obj.tag) if name and same(object_name(o), name)]
         if action == "delete":
             if not existing:
-                raise TallyError("%s '%s' does not exist!" % (obj.tag.title(), name))
+                raise TallyError("%s %s does not exist!" % (obj.tag.title(), name if obj.tag == "VOUCHER" else "'%s'" % name))
             company.remove(existing[0])
             return "DELETED"
         if action == "alter" and not existing:
-            raise TallyError("%s '%s' does not exist!" % (obj.tag.title(), name))
+            raise TallyError("%s %s does not exist!" % (obj.tag.title(), name if obj.tag == "VOUCHER" else "'%s'" % name))
         if action == "create" and existing:
             raise TallyError("%s '%s' already exists!" % (obj.tag.title(), name))
         if obj.tag == "VOUCHER":
@@ -214,6 +245,8 @@ class Request:
                     raise TallyError("%s '%s' does not exist!" % (wanted.title().replace("Stockitem", "Stock Item"), reference))
         stored = ET.fromstring(ET.tostring(obj))
         stored.attrib.pop("ACTION", None)
+        if obj.tag == "VOUCHER":
+            self.store.identify(stored, existing[0] if existing else None)
         if existing:
             company.remove(existing[0])
         company.append(stored)

@@ -9,7 +9,7 @@ using System.Xml;
 namespace OfflineTallyConnector
 {
     // Requests to and responses from TallyPrime's XML interface.
-    internal static class TallyXml
+    internal static partial class TallyXml
     {
         private static readonly string[] GstStateNames =
         {
@@ -66,6 +66,43 @@ namespace OfflineTallyConnector
                 "<TYPE>Company</TYPE><FETCH>Name</FETCH><COMPUTE>SerialNumber : $$LicenseInfo:SerialNumber</COMPUTE>", string.Empty);
         }
 
+        public static string LedgerListRequest(string company)
+        {
+            return CollectionRequest("JalnolixLedgers", company, "<TYPE>Ledger</TYPE><FETCH>Name</FETCH>", string.Empty);
+        }
+
+        public static string AutoLedgerListRequest(string company)
+        {
+            return CollectionRequest("JalnolixAutoLedgers", company, "<TYPE>Ledger</TYPE><FETCH>Name, Parent, PartyGSTIN, GSTRegistrationType</FETCH>", string.Empty);
+        }
+
+        public static List<AutoLedgerMaster> ParseAutoLedgers(string response)
+        {
+            List<AutoLedgerMaster> ledgers = new List<AutoLedgerMaster>();
+            XmlDocument document = Load(response);
+            if (document == null) return ledgers;
+            foreach (XmlElement element in document.GetElementsByTagName("LEDGER"))
+            {
+                string name = NameOf(element);
+                if (name.Length == 0) continue;
+                ledgers.Add(new AutoLedgerMaster { name = name, parent = ChildText(element, "PARENT"), gstin = NormalizeGstin(ChildText(element, "PARTYGSTIN")), gstRegistrationType = ChildText(element, "GSTREGISTRATIONTYPE") });
+            }
+            return ledgers;
+        }
+
+        public static List<IntercompanyGroupMaster> ParseIntercompanyGroups(string response, string type)
+        {
+            List<IntercompanyGroupMaster> groups = new List<IntercompanyGroupMaster>();
+            XmlDocument document = Load(response);
+            if (document == null) return groups;
+            foreach (XmlElement element in document.GetElementsByTagName(type))
+            {
+                string name = NameOf(element);
+                if (name.Length > 0) groups.Add(new IntercompanyGroupMaster { name = name, parent = ChildText(element, "PARENT") });
+            }
+            return groups;
+        }
+
         public static List<string> ParseNames(string response, string tag)
         {
             List<string> names = new List<string>();
@@ -74,13 +111,7 @@ namespace OfflineTallyConnector
             foreach (XmlElement element in document.GetElementsByTagName("*"))
             {
                 if (!string.Equals(element.LocalName, tag, StringComparison.OrdinalIgnoreCase)) continue;
-                string name = element.GetAttribute("NAME");
-                if (string.IsNullOrWhiteSpace(name))
-                {
-                    XmlNodeList children = element.GetElementsByTagName("NAME");
-                    name = children.Count == 0 ? string.Empty : children[0].InnerText;
-                }
-                name = (name ?? string.Empty).Trim();
+                string name = NameOf(element);
                 if (name.Length > 0 && !names.Exists(delegate(string item) { return string.Equals(item, name, StringComparison.OrdinalIgnoreCase); }))
                     names.Add(name);
             }
@@ -179,20 +210,44 @@ namespace OfflineTallyConnector
             return key.ToString();
         }
 
-        private static string CollectionRequest(string name, string company, string body, string extraTdl)
+        private static string CollectionRequest(string name, string company, string body, string extraTdl, string fromDate = null, string toDate = null)
         {
-            return Envelope("Collection", name, company, "<COLLECTION NAME=\"" + Escape(name) + "\" ISMODIFY=\"No\">" + body + "</COLLECTION>" + extraTdl);
+            return Envelope("Collection", name, company, "<COLLECTION NAME=\"" + Escape(name) + "\" ISMODIFY=\"No\">" + body + "</COLLECTION>" + extraTdl, fromDate, toDate);
         }
 
-        private static string Envelope(string type, string id, string company, string tdl)
+        // Dates are yyyymmdd; a collection of vouchers is narrowed to that period.
+        private static string Envelope(string type, string id, string company, string tdl, string fromDate = null, string toDate = null)
         {
             StringBuilder xml = new StringBuilder();
             xml.Append("<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>").Append(type)
                 .Append("</TYPE><ID>").Append(Escape(id)).Append("</ID></HEADER><BODY><DESC><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT>");
             if (!string.IsNullOrWhiteSpace(company)) xml.Append("<SVCURRENTCOMPANY>").Append(Escape(company.Trim())).Append("</SVCURRENTCOMPANY>");
+            if (!string.IsNullOrWhiteSpace(fromDate)) xml.Append("<SVFROMDATE>").Append(Escape(fromDate)).Append("</SVFROMDATE>");
+            if (!string.IsNullOrWhiteSpace(toDate)) xml.Append("<SVTODATE>").Append(Escape(toDate)).Append("</SVTODATE>");
             xml.Append("</STATICVARIABLES>");
             if (tdl.Length > 0) xml.Append("<TDL><TDLMESSAGE>").Append(tdl).Append("</TDLMESSAGE></TDL>");
             return xml.Append("</DESC></BODY></ENVELOPE>").ToString();
+        }
+
+        // An import of TALLYMESSAGE elements into the company (masters: "All Masters", vouchers: "Vouchers").
+        private static string ImportRequest(string id, string company, string messages)
+        {
+            return "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Import</TALLYREQUEST><TYPE>Data</TYPE><ID>" + Escape(id) + "</ID></HEADER>" +
+                "<BODY><DESC><STATICVARIABLES><SVCURRENTCOMPANY>" + Escape((company ?? string.Empty).Trim()) + "</SVCURRENTCOMPANY></STATICVARIABLES></DESC>" +
+                "<DATA>" + messages + "</DATA></BODY></ENVELOPE>";
+        }
+
+        // A master's name: its NAME attribute, else its first NAME element.
+        private static string NameOf(XmlElement element)
+        {
+            string name = element.GetAttribute("NAME");
+            return (string.IsNullOrWhiteSpace(name) ? ChildText(element, "NAME") : name).Trim();
+        }
+
+        private static string ChildText(XmlElement element, string tag)
+        {
+            XmlNodeList children = element.GetElementsByTagName(tag);
+            return children.Count == 0 ? string.Empty : children[0].InnerText.Trim();
         }
 
         private static string Escape(string value)
@@ -240,59 +295,67 @@ namespace OfflineTallyConnector
         }
 
         // Written by the issues of the jobs that use them.
-        public static string AutoLedgerListRequest(string company) { throw new NotImplementedException(); }
+
+        // GST posting, Tally GST vouchers, GSTR-2B corrections (J6-J8)
+        public static Dictionary<string, string> RequiredGstPrimaryLedgers(GstPostRequest input) { throw new NotImplementedException(); }
+        public static Dictionary<string, string> RequiredGstTaxLedgers(GstPostRequest input) { throw new NotImplementedException(); }
+        public static string Gstr2BLedgerCollectionRequest(string company) { throw new NotImplementedException(); }
+        public static string GstVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
+        public static List<TallyGstVoucherRow> ParseEmbeddedGstVouchers(string ledgerXml, string voucherXml) { throw new NotImplementedException(); }
+        public static void GstPostingPeriod(GstPostRequest input, out string fromDate, out string toDate) { throw new NotImplementedException(); }
+        public static DateTime EffectiveGstPostingDate(GstPostRequest input, GstDocument document) { throw new NotImplementedException(); }
+        public static string LedgerGstinListRequest(string company) { throw new NotImplementedException(); }
+        public static List<SupplierLedger> ParseSupplierLedgers(string response) { throw new NotImplementedException(); }
+        public static string RcmPurchaseLedgerDetailsRequest(string company) { throw new NotImplementedException(); }
+        public static string BuildGstPostingLedgerImport(string company, Dictionary<string, string> primary, Dictionary<string, string> tax, List<SupplierLedger> suppliers, bool create) { throw new NotImplementedException(); }
+        public static string BuildGstTaxLedgerImport(string company, Dictionary<string, string> ledgers) { throw new NotImplementedException(); }
+        public static bool IsDirectAccountingNature(string nature) { throw new NotImplementedException(); }
         public static string AutoStockListRequest(string company) { throw new NotImplementedException(); }
+        public static List<AutoStockMaster> ParseAutoStockItems(string response, DateTime postingDate) { throw new NotImplementedException(); }
+        public static string GstStockMasterConflict(AutoStockMaster existing, GstInventoryLine line) { throw new NotImplementedException(); }
+        public static bool GstStockMasterNeedsCompletion(AutoStockMaster existing, GstInventoryLine line) { throw new NotImplementedException(); }
+        public static string IntercompanyUnitRequest(string company) { throw new NotImplementedException(); }
+        public static List<IntercompanyUnitMaster> ParseIntercompanyUnits(string response) { throw new NotImplementedException(); }
+        public static string IntercompanyStockGroupRequest(string company) { throw new NotImplementedException(); }
+        public static string BuildGstInventoryMastersImport(string company, List<IntercompanyUnitMaster> units, List<IntercompanyGroupMaster> groups, List<GstInventoryLine> items, bool alter, bool compatibility) { throw new NotImplementedException(); }
+
+        // 26AS (J9-J11)
+        public static string TdsDeductorLedgerRequest(string company) { throw new NotImplementedException(); }
+        public static List<TdsDeductorLedger> ParseTdsDeductorLedgers(string response) { throw new NotImplementedException(); }
+        public static string BuildSupplierLedgerImport(string company, List<SupplierLedger> ledgers) { throw new NotImplementedException(); }
+
+        // BUSY (J12-J14)
         public static string BusyMasterListRequest(string company, string tallyType, string collectionName) { throw new NotImplementedException(); }
         public static string BusyVoucherReferenceRequest(string company, int year) { throw new NotImplementedException(); }
-        public static string FifoGroupCollectionRequest(string company) { throw new NotImplementedException(); }
+        public static HashSet<string> ParseBusyVoucherReferences(string response) { throw new NotImplementedException(); }
+        public static string BuildBusyNosUnitImport(string company) { throw new NotImplementedException(); }
+
+        // GST filing status, NCE, CA report (J5, J15, J16)
         public static string GstFilingStatusCollectionRequest(string company) { throw new NotImplementedException(); }
         public static string GstFilingStatusRefreshRequest(string company, string partyName, string gstin) { throw new NotImplementedException(); }
-        public static string GstVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string Gstr2BLedgerCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string IntercompanyStockGroupRequest(string company) { throw new NotImplementedException(); }
-        public static string IntercompanyUnitRequest(string company) { throw new NotImplementedException(); }
-        public static string IntercompanyVoucherTypeRequest(string company, string collectionName) { throw new NotImplementedException(); }
-        public static string LedgerGstinListRequest(string company) { throw new NotImplementedException(); }
-        public static string LedgerListRequest(string company) { throw new NotImplementedException(); }
+        public static List<GstFilingStatusRow> ParseGstFilingStatusRows(string response) { throw new NotImplementedException(); }
+        public static void ThrowIfTallyActionFailed(string response, string partyName) { throw new NotImplementedException(); }
+        public static int ParseGstFilingRefreshCount(string response) { throw new NotImplementedException(); }
+        public static List<GstFilingStatusRow> ParseGstFilingLiveRows(string response, GstFilingStatusRow party) { throw new NotImplementedException(); }
         public static string NceCompanyProfileRequest(string company) { throw new NotImplementedException(); }
         public static string NceGroupCollectionRequest(string company) { throw new NotImplementedException(); }
         public static string NceLedgerCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
         public static string NceStockCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
         public static string NceVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string RcmPurchaseLedgerDetailsRequest(string company) { throw new NotImplementedException(); }
-        public static string TdsDeductorLedgerRequest(string company) { throw new NotImplementedException(); }
-        public static string UserTransferCompanyAllRolesRequest(string company) { throw new NotImplementedException(); }
-        public static string UserTransferCompanyRolesRequest(string company) { throw new NotImplementedException(); }
-        public static List<IntercompanyVoucherMapping> BuildBankTransferVoucherMappings(string sourceXml, List<IntercompanyVoucherType> sourceTypes, List<IntercompanyVoucherType> targetTypes, HashSet<string> selectedBankLedgers, List<IntercompanyLedgerMapping> ledgerMappings) { throw new NotImplementedException(); }
-        public static string BuildBusyNosUnitImport(string company) { throw new NotImplementedException(); }
-        public static string BuildGstInventoryMastersImport(string company, List<IntercompanyUnitMaster> units, List<IntercompanyGroupMaster> groups, List<GstInventoryLine> items, bool alter, bool compatibility) { throw new NotImplementedException(); }
-        public static string BuildGstPostingLedgerImport(string company, Dictionary<string, string> primary, Dictionary<string, string> tax, List<SupplierLedger> suppliers, bool create) { throw new NotImplementedException(); }
-        public static string BuildGstTaxLedgerImport(string company, Dictionary<string, string> ledgers) { throw new NotImplementedException(); }
         public static NceSnapshot BuildNceSnapshot(string company, string fromDate, string toDate, string companyProfile, string groupCollection, string ledgerCollection, string voucherCollection, string stockCollection) { throw new NotImplementedException(); }
-        public static string BuildSupplierLedgerImport(string company, List<SupplierLedger> ledgers) { throw new NotImplementedException(); }
-        public static List<AutoLedgerMaster> ParseAutoLedgers(string response) { throw new NotImplementedException(); }
-        public static List<AutoStockMaster> ParseAutoStockItems(string response, DateTime postingDate) { throw new NotImplementedException(); }
-        public static HashSet<string> ParseBusyVoucherReferences(string response) { throw new NotImplementedException(); }
-        public static List<TallyGstVoucherRow> ParseEmbeddedGstVouchers(string ledgerXml, string voucherXml) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingLiveRows(string response, GstFilingStatusRow party) { throw new NotImplementedException(); }
-        public static int ParseGstFilingRefreshCount(string response) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingStatusRows(string response) { throw new NotImplementedException(); }
-        public static List<IntercompanyGroupMaster> ParseIntercompanyGroups(string response, string type) { throw new NotImplementedException(); }
-        public static List<IntercompanyUnitMaster> ParseIntercompanyUnits(string response) { throw new NotImplementedException(); }
-        public static List<IntercompanyVoucherType> ParseIntercompanyVoucherTypes(string response) { throw new NotImplementedException(); }
-        public static List<SupplierLedger> ParseSupplierLedgers(string response) { throw new NotImplementedException(); }
-        public static List<TdsDeductorLedger> ParseTdsDeductorLedgers(string response) { throw new NotImplementedException(); }
-        public static List<UserTransferRole> ParseUserTransferRoles(string response) { throw new NotImplementedException(); }
-        public static DateTime EffectiveGstPostingDate(GstPostRequest input, GstDocument document) { throw new NotImplementedException(); }
+
+        // Intercompany and bank transfer, bank posting (J20-J22)
+        public static string FifoGroupCollectionRequest(string company) { throw new NotImplementedException(); }
         public static List<AutoLedgerMaster> FilterBankLedgers(List<AutoLedgerMaster> ledgers, List<IntercompanyGroupMaster> groups) { throw new NotImplementedException(); }
-        public static void GstPostingPeriod(GstPostRequest input, out string fromDate, out string toDate) { throw new NotImplementedException(); }
-        public static string GstStockMasterConflict(AutoStockMaster existing, GstInventoryLine line) { throw new NotImplementedException(); }
-        public static bool GstStockMasterNeedsCompletion(AutoStockMaster existing, GstInventoryLine line) { throw new NotImplementedException(); }
-        public static bool IsDirectAccountingNature(string nature) { throw new NotImplementedException(); }
-        public static Dictionary<string, string> RequiredGstPrimaryLedgers(GstPostRequest input) { throw new NotImplementedException(); }
-        public static Dictionary<string, string> RequiredGstTaxLedgers(GstPostRequest input) { throw new NotImplementedException(); }
-        public static void ThrowIfTallyActionFailed(string response, string partyName) { throw new NotImplementedException(); }
-        public static void ValidateDuplicateVoucherPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
+        public static string IntercompanyVoucherTypeRequest(string company, string collectionName) { throw new NotImplementedException(); }
+        public static List<IntercompanyVoucherType> ParseIntercompanyVoucherTypes(string response) { throw new NotImplementedException(); }
+        public static List<IntercompanyVoucherMapping> BuildBankTransferVoucherMappings(string sourceXml, List<IntercompanyVoucherType> sourceTypes, List<IntercompanyVoucherType> targetTypes, HashSet<string> selectedBankLedgers, List<IntercompanyLedgerMapping> ledgerMappings) { throw new NotImplementedException(); }
         public static void ValidateIntercompanyPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
+
+        // User transfer, ledger replacement, duplicates (J17-J19)
+        public static string UserTransferCompanyRolesRequest(string company) { throw new NotImplementedException(); }
+        public static string UserTransferCompanyAllRolesRequest(string company) { throw new NotImplementedException(); }
+        public static List<UserTransferRole> ParseUserTransferRoles(string response) { throw new NotImplementedException(); }
+        public static void ValidateDuplicateVoucherPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
     }
 }

@@ -12,30 +12,40 @@ using Xunit;
 
 namespace OfflineTallyConnector.Tests
 {
-    // Starts the Tally stand-in (stubs/) with the tests' seed and the real connector, with a
-    // temporary data folder in place of the user's.
-    public sealed class ConnectorFixture : IDisposable
+    // Starts the Tally stand-in (stubs/) with a seed of the tests' own and the real connector.
+    // All fixtures share one temporary data folder in place of the user's; a job's tests may
+    // derive a fixture with a seed of their own.
+    public class ConnectorFixture : IDisposable
     {
+        public static readonly string DataFolder = CreateDataFolder();
         private readonly Process _tally;
-        public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "otc-tests-" + Guid.NewGuid().ToString("N"));
         public readonly int TallyPort = FreePort();
         public readonly int Port = FreePort();
 
-        public ConnectorFixture()
+        public ConnectorFixture() : this("tally-seed.xml") { }
+
+        protected ConnectorFixture(string seed)
         {
-            Directory.CreateDirectory(DataFolder);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             _tally = Process.Start(new ProcessStartInfo("python3",
                 "\"" + Path.Combine(root, "stubs", "tally_standin.py") + "\" --port " + TallyPort +
-                " --seed \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tally-seed.xml") + "\"") { UseShellExecute = false });
+                " --seed \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, seed) + "\"") { UseShellExecute = false });
             for (int attempt = 0; !Listening(TallyPort); attempt++)
             {
                 if (attempt > 100) throw new InvalidOperationException("The Tally stand-in did not start.");
                 Thread.Sleep(100);
             }
             StartConnector(Path.Combine(root, "web"));
+        }
+
+        private static string CreateDataFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "otc-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(folder, true); } catch { } };
+            return folder;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -74,7 +84,6 @@ namespace OfflineTallyConnector.Tests
         public void Dispose()
         {
             try { _tally.Kill(); } catch { }
-            try { Directory.Delete(DataFolder, true); } catch { }
         }
 
         private static int FreePort()

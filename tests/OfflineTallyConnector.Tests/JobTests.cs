@@ -52,7 +52,7 @@ namespace OfflineTallyConnector.Tests
         public void J4_SavesAndLoadsACompanyLedgerConfiguration()
         {
             Dictionary<string, object> saved = _connector.Post("/api/company-config/save", "{\"company\":\" Acme Traders Pvt. Ltd. \",\"config\":{\"igstLedger\":\"IGST Input\",\"rates\":[5,18]}}");
-            Assert.StartsWith(_connector.DataFolder, (string)saved["folder"]);
+            Assert.StartsWith(ConnectorFixture.DataFolder, (string)saved["folder"]);
 
             Dictionary<string, object> loaded = _connector.Post("/api/company-config/load", "{\"company\":\"Acme Traders Pvt. Ltd.\"}");
             Dictionary<string, object> config = (Dictionary<string, object>)((Dictionary<string, object>)loaded["record"])["config"];
