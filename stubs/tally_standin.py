@@ -12,9 +12,12 @@ vouchers as the elements Tally imports and exports.
   Export Data        "List of Companies", or a TDL report whose FIELDs SET formulas
   Import             TALLYMESSAGE objects created, altered (ACTION="Alter") or deleted
                      (ACTION="Delete"), answered with Tally's RESPONSE counts; masters are
-                     found by name, vouchers by MASTERID or GUID, and every voucher gets
-                     Tally's MASTERID, GUID and a new ALTERID; a voucher naming a ledger or
-                     stock item the company lacks is rejected
+                     found by name, vouchers by MASTERID or GUID (else by TAGNAME="Voucher
+                     Number" TAGVALUE, VCHTYPE and DATE), and every voucher gets Tally's
+                     MASTERID, GUID and a new ALTERID; an alteration replaces the fields it
+                     names and keeps the others; a voucher naming a ledger or stock item the
+                     company lacks is rejected
+  Formulas           ##variable, "text", $Field, $$IsEqual, $Field:Type:$Name (another object's field)
   SVFROMDATE/SVTODATE narrow a VOUCHER collection to the period (DATE, yyyymmdd)
 A company that is not open answers "Could not set 'SVCurrentCompany' ...".
 
@@ -124,6 +127,12 @@ class Request:
             return formula[1:-1]
         if formula.upper().startswith("$$LICENSEINFO:"):
             return self.store.licence_info(formula.split(":", 1)[1])
+        other = re.match(r"^\$(\w+):(\w+):(.+)$", formula)
+        if other:
+            company = self.store.company(self.variables.get("SVCURRENTCOMPANY"))
+            name = self.value(other.group(3), obj)
+            found = [o for o in company.findall(other.group(2).upper()) if same(object_name(o), name)]
+            return self.value("$" + other.group(1), found[0]) if found else ""
         if formula.startswith("$"):
             field = formula[1:].upper()
             return object_name(obj) if field == "NAME" else text(obj, field)
@@ -223,9 +232,12 @@ class Request:
         name = object_name(obj)
         if obj.tag == "VOUCHER":
             wanted = [(tag, text(obj, tag) or obj.get(tag)) for tag in ("MASTERID", "GUID")]
-            existing = [o for o in company.findall("VOUCHER") if action in ("alter", "delete") and any(
+            name, matches = "with master ID %s" % (wanted[0][1] or wanted[1][1] or ""), any
+            if not (wanted[0][1] or wanted[1][1]) and same(obj.get("TAGNAME"), "Voucher Number"):
+                wanted = [("VOUCHERNUMBER", obj.get("TAGVALUE")), ("VOUCHERTYPENAME", obj.get("VCHTYPE")), ("DATE", obj.get("DATE"))]
+                name, matches = "'%s'" % obj.get("TAGVALUE"), all
+            existing = [o for o in company.findall("VOUCHER") if action in ("alter", "delete") and matches(
                 value and text(o, tag) == value.strip() for tag, value in wanted)]
-            name = "with master ID %s" % (wanted[0][1] or wanted[1][1] or "")
         else:
             existing = [o for o in company.findall(obj.tag) if name and same(object_name(o), name)]
         if action == "delete":
@@ -243,7 +255,7 @@ class Request:
                 reference = (element.text or "").strip()
                 if wanted and reference and not any(same(object_name(o), reference) for o in company.findall(wanted)):
                     raise TallyError("%s '%s' does not exist!" % (wanted.title().replace("Stockitem", "Stock Item"), reference))
-        stored = ET.fromstring(ET.tostring(obj))
+        stored = self.merged(existing[0], obj) if existing else ET.fromstring(ET.tostring(obj))
         stored.attrib.pop("ACTION", None)
         if obj.tag == "VOUCHER":
             self.store.identify(stored, existing[0] if existing else None)
@@ -251,6 +263,15 @@ class Request:
             company.remove(existing[0])
         company.append(stored)
         return "ALTERED" if existing else "CREATED"
+
+    @staticmethod
+    def merged(existing, update):
+        """Tally's alteration: the fields the import names replace the stored ones; the others stay."""
+        result = ET.fromstring(ET.tostring(existing))
+        for child in [c for c in result if c.tag in {u.tag for u in update}]:
+            result.remove(child)
+        result.extend(ET.fromstring(ET.tostring(update)))
+        return result
 
 
 class Handler(BaseHTTPRequestHandler):

@@ -31,6 +31,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/tally/license") ReadTallyLicense(ReadJson<PortRequest>(request) ?? new PortRequest(), stream);
                 else if (path == "/api/company-config/save") SaveCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
                 else if (path == "/api/company-config/load") LoadCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
+                else if (path == "/api/gst/post") PostGstDocuments(ReadJson<GstPostRequest>(request), stream);
+                else if (path == "/api/gst/post/status") ReadGstPostingStatus(ReadJson<GstPostingJobRequest>(request), stream);
+                else if (path == "/api/gst/post/cancel") CancelGstPosting(ReadJson<GstPostingJobRequest>(request), stream);
+                else if (path == "/api/gst/vouchers") ReadGstVouchers(ReadJson<CompanyRequest>(request), stream);
+                else if (path == "/api/gstr2b/update") UpdateGstr2BVouchers(ReadJson<Gstr2BUpdateRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }
@@ -84,8 +89,5 @@ namespace OfflineTallyConnector
             CompanyLedgerConfigRecord record = LoadCompanyLedgerConfig(company, out folder);
             WriteJson(stream, 200, new { success = true, found = record != null, folder, record });
         }
-
-        // Written by the GST posting issue.
-        private static void RunGstPostingJob(GstPostingJob job) { throw new NotImplementedException(); }
     }
 }

@@ -296,28 +296,6 @@ namespace OfflineTallyConnector
 
         // Written by the issues of the jobs that use them.
 
-        // GST posting, Tally GST vouchers, GSTR-2B corrections (J6-J8)
-        public static Dictionary<string, string> RequiredGstPrimaryLedgers(GstPostRequest input) { throw new NotImplementedException(); }
-        public static Dictionary<string, string> RequiredGstTaxLedgers(GstPostRequest input) { throw new NotImplementedException(); }
-        public static string Gstr2BLedgerCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string GstVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static List<TallyGstVoucherRow> ParseEmbeddedGstVouchers(string ledgerXml, string voucherXml) { throw new NotImplementedException(); }
-        public static void GstPostingPeriod(GstPostRequest input, out string fromDate, out string toDate) { throw new NotImplementedException(); }
-        public static DateTime EffectiveGstPostingDate(GstPostRequest input, GstDocument document) { throw new NotImplementedException(); }
-        public static string LedgerGstinListRequest(string company) { throw new NotImplementedException(); }
-        public static List<SupplierLedger> ParseSupplierLedgers(string response) { throw new NotImplementedException(); }
-        public static string RcmPurchaseLedgerDetailsRequest(string company) { throw new NotImplementedException(); }
-        public static string BuildGstPostingLedgerImport(string company, Dictionary<string, string> primary, Dictionary<string, string> tax, List<SupplierLedger> suppliers, bool create) { throw new NotImplementedException(); }
-        public static string BuildGstTaxLedgerImport(string company, Dictionary<string, string> ledgers) { throw new NotImplementedException(); }
-        public static bool IsDirectAccountingNature(string nature) { throw new NotImplementedException(); }
-        public static string AutoStockListRequest(string company) { throw new NotImplementedException(); }
-        public static List<AutoStockMaster> ParseAutoStockItems(string response, DateTime postingDate) { throw new NotImplementedException(); }
-        public static string GstStockMasterConflict(AutoStockMaster existing, GstInventoryLine line) { throw new NotImplementedException(); }
-        public static bool GstStockMasterNeedsCompletion(AutoStockMaster existing, GstInventoryLine line) { throw new NotImplementedException(); }
-        public static string IntercompanyUnitRequest(string company) { throw new NotImplementedException(); }
-        public static List<IntercompanyUnitMaster> ParseIntercompanyUnits(string response) { throw new NotImplementedException(); }
-        public static string IntercompanyStockGroupRequest(string company) { throw new NotImplementedException(); }
-        public static string BuildGstInventoryMastersImport(string company, List<IntercompanyUnitMaster> units, List<IntercompanyGroupMaster> groups, List<GstInventoryLine> items, bool alter, bool compatibility) { throw new NotImplementedException(); }
 
         // 26AS (J9-J11)
         public static string TdsDeductorLedgerRequest(string company) { throw new NotImplementedException(); }
