@@ -160,11 +160,16 @@ namespace OfflineTallyConnector
                 {
                     // Tally may have taken part of the batch: post one at a time what it does not have.
                     HashSet<string> taken = GstPostedVoucherKeys(LoadExistingGstPostingVouchers(GstDocumentBatchRequest(input, batch)));
+                    List<int> retry = new List<int>();
                     for (int index = start; index < end; index++)
                     {
-                        GstDocument document = input.documents[index];
                         if (skipped.Contains(index)) continue;
-                        if (taken.Contains(GstDocumentKey(input, document))) { created++; continue; }
+                        if (taken.Contains(GstDocumentKey(input, input.documents[index]))) created++;
+                        else retry.Add(index);
+                    }
+                    foreach (int index in retry)
+                    {
+                        GstDocument document = input.documents[index];
                         ImportResult single = PostGstVouchers(GstSingleDocumentRequest(input, document), port);
                         if (single.Success) { created += single.Created; altered += single.Altered; continue; }
                         lock (GstPostingJobLock)
@@ -177,7 +182,7 @@ namespace OfflineTallyConnector
                             job.nextIndex = index;
                             job.inFlightIndex = -1;
                             job.lastError = single.Message;
-                            UpdateGstPostingJob(job, "failed", "failed", "GST document " + document.number + " was not posted: " + single.Message + " The vouchers before it were posted.");
+                            UpdateGstPostingJob(job, "failed", "failed", "GST document " + document.number + " was not posted: " + single.Message + " Posting stopped after " + job.created + " voucher(s).");
                         }
                         return;
                     }
@@ -239,6 +244,9 @@ namespace OfflineTallyConnector
                 job.state = state;
                 job.stage = stage;
                 job.message = message;
+                // A second load of the saved jobs may have listed a copy of this job; a cancellation sent to it still counts.
+                GstPostingJob listed;
+                if (GstPostingJobs.TryGetValue(job.id, out listed) && listed.cancelRequested) job.cancelRequested = true;
                 GstPostingJobs[job.id] = job;
                 SaveGstPostingJob(job);
             }
