@@ -176,7 +176,7 @@ namespace OfflineTallyConnector.Tests
             {
                 Dictionary<string, object> status = _tally.Post("/api/gst/post/status", "{\"jobId\":\"" + job["jobId"] + "\"}");
                 if ((state == null ? !(bool)status["inProgress"] : (string)status["state"] == state) || attempt > 300) return status;
-                Thread.Sleep(100);
+                Thread.Sleep(250);
             }
         }
 
