@@ -31,6 +31,9 @@ namespace OfflineTallyConnector
                 else if (path == "/api/tally/license") ReadTallyLicense(ReadJson<PortRequest>(request) ?? new PortRequest(), stream);
                 else if (path == "/api/company-config/save") SaveCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
                 else if (path == "/api/company-config/load") LoadCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
+                else if (path == "/api/26as/post") Post26AsCredits(ReadJson<Form26AsPostRequest>(request), stream);
+                else if (path == "/api/26as/jv") Post26AsCommissionJournals(ReadJson<Form26AsJvPostRequest>(request), stream);
+                else if (path == "/api/26as/compare") Compare26As(ReadJson<Form26AsCompareRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }

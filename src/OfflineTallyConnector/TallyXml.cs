@@ -319,11 +319,6 @@ namespace OfflineTallyConnector
         public static string IntercompanyStockGroupRequest(string company) { throw new NotImplementedException(); }
         public static string BuildGstInventoryMastersImport(string company, List<IntercompanyUnitMaster> units, List<IntercompanyGroupMaster> groups, List<GstInventoryLine> items, bool alter, bool compatibility) { throw new NotImplementedException(); }
 
-        // 26AS (J9-J11)
-        public static string TdsDeductorLedgerRequest(string company) { throw new NotImplementedException(); }
-        public static List<TdsDeductorLedger> ParseTdsDeductorLedgers(string response) { throw new NotImplementedException(); }
-        public static string BuildSupplierLedgerImport(string company, List<SupplierLedger> ledgers) { throw new NotImplementedException(); }
-
         // BUSY (J12-J14)
         public static string BusyMasterListRequest(string company, string tallyType, string collectionName) { throw new NotImplementedException(); }
         public static string BusyVoucherReferenceRequest(string company, int year) { throw new NotImplementedException(); }
