@@ -14,7 +14,8 @@ vouchers as the elements Tally imports and exports.
                      (ACTION="Delete"), answered with Tally's RESPONSE counts; masters are
                      found by name, vouchers by MASTERID or GUID, and every voucher gets
                      Tally's MASTERID, GUID and a new ALTERID; a voucher naming a ledger or
-                     stock item the company lacks is rejected
+                     stock item the company lacks is rejected, and so is a USER whose USERROLE
+                     the company lacks (Owner is Tally's predefined role of every company)
   SVFROMDATE/SVTODATE narrow a VOUCHER collection to the period (DATE, yyyymmdd)
 A company that is not open answers "Could not set 'SVCurrentCompany' ...".
 
@@ -243,6 +244,8 @@ class Request:
                 reference = (element.text or "").strip()
                 if wanted and reference and not any(same(object_name(o), reference) for o in company.findall(wanted)):
                     raise TallyError("%s '%s' does not exist!" % (wanted.title().replace("Stockitem", "Stock Item"), reference))
+        if obj.tag == "USER":
+            self.check_role(company, text(obj, "USERROLE"))
         stored = ET.fromstring(ET.tostring(obj))
         stored.attrib.pop("ACTION", None)
         if obj.tag == "VOUCHER":
@@ -251,6 +254,10 @@ class Request:
             company.remove(existing[0])
         company.append(stored)
         return "ALTERED" if existing else "CREATED"
+
+    def check_role(self, company, role):
+        if not same(role, "Owner") and not any(same(object_name(o), role) for o in company.findall("USERROLE")):
+            raise TallyError("User Role '%s' does not exist!" % role)
 
 
 class Handler(BaseHTTPRequestHandler):

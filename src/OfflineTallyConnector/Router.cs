@@ -31,6 +31,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/tally/license") ReadTallyLicense(ReadJson<PortRequest>(request) ?? new PortRequest(), stream);
                 else if (path == "/api/company-config/save") SaveCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
                 else if (path == "/api/company-config/load") LoadCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
+                else if (path == "/api/users/transfer") TransferUsers(ReadJson<UserTransferPostRequest>(request), stream);
+                else if (path == "/api/ledger-replace/scan") ScanLedgerReplace(ReadJson<LedgerReplaceRequest>(request), stream);
+                else if (path == "/api/ledger-replace/alter") AlterLedgerReplace(ReadJson<LedgerReplaceAlterRequest>(request), stream);
+                else if (path == "/api/duplicates/scan") ScanDuplicateVouchers(ReadJson<DuplicateVoucherScanRequest>(request), stream);
+                else if (path == "/api/duplicates/remove") RemoveDuplicateVoucher(ReadJson<DuplicateVoucherRemoveRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }

@@ -352,10 +352,5 @@ namespace OfflineTallyConnector
         public static List<IntercompanyVoucherMapping> BuildBankTransferVoucherMappings(string sourceXml, List<IntercompanyVoucherType> sourceTypes, List<IntercompanyVoucherType> targetTypes, HashSet<string> selectedBankLedgers, List<IntercompanyLedgerMapping> ledgerMappings) { throw new NotImplementedException(); }
         public static void ValidateIntercompanyPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
 
-        // User transfer, ledger replacement, duplicates (J17-J19)
-        public static string UserTransferCompanyRolesRequest(string company) { throw new NotImplementedException(); }
-        public static string UserTransferCompanyAllRolesRequest(string company) { throw new NotImplementedException(); }
-        public static List<UserTransferRole> ParseUserTransferRoles(string response) { throw new NotImplementedException(); }
-        public static void ValidateDuplicateVoucherPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
     }
 }
