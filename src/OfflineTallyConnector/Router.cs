@@ -34,6 +34,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/26as/post") Post26AsCredits(ReadJson<Form26AsPostRequest>(request), stream);
                 else if (path == "/api/26as/jv") Post26AsCommissionJournals(ReadJson<Form26AsJvPostRequest>(request), stream);
                 else if (path == "/api/26as/compare") Compare26As(ReadJson<Form26AsCompareRequest>(request), stream);
+                else if (path == "/api/users/transfer") TransferUsers(ReadJson<UserTransferPostRequest>(request), stream);
+                else if (path == "/api/ledger-replace/scan") ScanLedgerReplace(ReadJson<LedgerReplaceRequest>(request), stream);
+                else if (path == "/api/ledger-replace/alter") AlterLedgerReplace(ReadJson<LedgerReplaceAlterRequest>(request), stream);
+                else if (path == "/api/duplicates/scan") ScanDuplicateVouchers(ReadJson<DuplicateVoucherScanRequest>(request), stream);
+                else if (path == "/api/duplicates/remove") RemoveDuplicateVoucher(ReadJson<DuplicateVoucherRemoveRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }
