@@ -31,6 +31,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/tally/license") ReadTallyLicense(ReadJson<PortRequest>(request) ?? new PortRequest(), stream);
                 else if (path == "/api/company-config/save") SaveCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
                 else if (path == "/api/company-config/load") LoadCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
+                else if (path == "/api/intercompany/preview") PreviewIntercompanyTransfer(ReadJson<IntercompanyTransferRequest>(request), stream);
+                else if (path == "/api/intercompany/post") PostIntercompanyTransfer(ReadJson<IntercompanyTransferRequest>(request), stream);
+                else if (path == "/api/bank-transfer/preview") PreviewBankTransfer(ReadJson<BankTransferRequest>(request), stream);
+                else if (path == "/api/bank-transfer/post") PostBankTransfer(ReadJson<BankTransferRequest>(request), stream);
+                else if (path == "/api/bank/post") PostBankStatement(ReadJson<PostRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }

@@ -344,14 +344,6 @@ namespace OfflineTallyConnector
         public static string NceVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
         public static NceSnapshot BuildNceSnapshot(string company, string fromDate, string toDate, string companyProfile, string groupCollection, string ledgerCollection, string voucherCollection, string stockCollection) { throw new NotImplementedException(); }
 
-        // Intercompany and bank transfer, bank posting (J20-J22)
-        public static string FifoGroupCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static List<AutoLedgerMaster> FilterBankLedgers(List<AutoLedgerMaster> ledgers, List<IntercompanyGroupMaster> groups) { throw new NotImplementedException(); }
-        public static string IntercompanyVoucherTypeRequest(string company, string collectionName) { throw new NotImplementedException(); }
-        public static List<IntercompanyVoucherType> ParseIntercompanyVoucherTypes(string response) { throw new NotImplementedException(); }
-        public static List<IntercompanyVoucherMapping> BuildBankTransferVoucherMappings(string sourceXml, List<IntercompanyVoucherType> sourceTypes, List<IntercompanyVoucherType> targetTypes, HashSet<string> selectedBankLedgers, List<IntercompanyLedgerMapping> ledgerMappings) { throw new NotImplementedException(); }
-        public static void ValidateIntercompanyPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
-
         // User transfer, ledger replacement, duplicates (J17-J19)
         public static string UserTransferCompanyRolesRequest(string company) { throw new NotImplementedException(); }
         public static string UserTransferCompanyAllRolesRequest(string company) { throw new NotImplementedException(); }
