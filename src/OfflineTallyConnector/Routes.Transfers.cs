@@ -72,13 +72,13 @@ namespace OfflineTallyConnector
         {
             if (!allowDuplicates && PostingJournal.Contains(signature))
             {
-                WriteJson(stream, 409, new ApiResult(false, "This batch was already posted to " + company + ". Allow duplicates to post it again."));
+                WriteJson(stream, 409, new ApiResult(false, "This batch was already posted to '" + company + "'. Allow duplicates to post it again."));
                 return;
             }
             bool begun = PostingJournal.TryBegin(signature);
             if (!begun && !allowDuplicates)
             {
-                WriteJson(stream, 409, new ApiResult(false, "This batch is being posted to " + company + " already."));
+                WriteJson(stream, 409, new ApiResult(false, "This batch is being posted to '" + company + "' already."));
                 return;
             }
             ImportResult result;

@@ -24,7 +24,8 @@ namespace OfflineTallyConnector
         // Ledgers under Bank Accounts or Bank OD A/c, directly or through sub-groups.
         public static List<AutoLedgerMaster> FilterBankLedgers(List<AutoLedgerMaster> ledgers, List<IntercompanyGroupMaster> groups)
         {
-            return ledgers.FindAll(delegate(AutoLedgerMaster ledger) { return BankGroupOf(ledger.parent, groups).Length > 0; });
+            Dictionary<string, string> parents = TransferParents(groups);
+            return ledgers.FindAll(delegate(AutoLedgerMaster ledger) { return BankGroupOf(ledger.parent, parents).Length > 0; });
         }
 
         public static string IntercompanyVoucherTypeRequest(string company, string collectionName)
@@ -142,7 +143,7 @@ namespace OfflineTallyConnector
             foreach (string name in context.createdBankLedgerNames)
             {
                 AutoLedgerMaster source = context.sourceBankLedgers.Find(delegate(AutoLedgerMaster item) { return SameTransferName(item.name, name); });
-                string parent = context.targetGroups.Exists(delegate(IntercompanyGroupMaster item) { return SameTransferName(item.name, source.parent); }) ? source.parent : BankGroupOf(source.parent, context.sourceGroups);
+                string parent = context.targetGroups.Exists(delegate(IntercompanyGroupMaster item) { return SameTransferName(item.name, source.parent); }) ? source.parent : BankGroupOf(source.parent, TransferParents(context.sourceGroups));
                 messages.Append("<TALLYMESSAGE><LEDGER NAME=\"").Append(Escape(name)).Append("\" ACTION=\"Create\"><NAME>").Append(Escape(name))
                     .Append("</NAME><PARENT>").Append(Escape(parent)).Append("</PARENT></LEDGER></TALLYMESSAGE>");
             }
@@ -188,9 +189,8 @@ namespace OfflineTallyConnector
         }
 
         // The bank group (Bank Accounts or Bank OD A/c) a group is, or is under; else "".
-        private static string BankGroupOf(string group, List<IntercompanyGroupMaster> groups)
+        private static string BankGroupOf(string group, Dictionary<string, string> parents)
         {
-            Dictionary<string, string> parents = TransferParents(groups);
             string current = (group ?? string.Empty).Trim();
             for (int depth = 0; depth < 50 && current.Length > 0; depth++)
             {
