@@ -39,6 +39,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/ledger-replace/alter") AlterLedgerReplace(ReadJson<LedgerReplaceAlterRequest>(request), stream);
                 else if (path == "/api/duplicates/scan") ScanDuplicateVouchers(ReadJson<DuplicateVoucherScanRequest>(request), stream);
                 else if (path == "/api/duplicates/remove") RemoveDuplicateVoucher(ReadJson<DuplicateVoucherRemoveRequest>(request), stream);
+                else if (path == "/api/intercompany/preview") PreviewIntercompanyTransfer(ReadJson<IntercompanyTransferRequest>(request), stream);
+                else if (path == "/api/intercompany/post") PostIntercompanyTransfer(ReadJson<IntercompanyTransferRequest>(request), stream);
+                else if (path == "/api/bank-transfer/preview") PreviewBankTransfer(ReadJson<BankTransferRequest>(request), stream);
+                else if (path == "/api/bank-transfer/post") PostBankTransfer(ReadJson<BankTransferRequest>(request), stream);
+                else if (path == "/api/bank/post") PostBankStatement(ReadJson<PostRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }

@@ -15,10 +15,10 @@ namespace OfflineTallyConnector
             if (input.transactions == null || input.transactions.Count == 0) throw new InvalidDataException("Select at least one 26AS TDS transaction.");
             int port = ValidateTallyPort(input.tallyPort);
             ValidateUnique26AsTransactions(input.transactions);
-            PostJournaled(PostingJournal.Form26AsSignature(input), input.company, input.transactions.Count, input.allowDuplicates, port, stream, delegate
+            PostOnce(PostingJournal.Form26AsSignature(input), input.allowDuplicates, input.company, input.transactions.Count, stream, delegate
             {
                 Resolve26AsPartyLedgers(input, port);
-                return TallyXml.Form26AsTdsVoucherImport(input);
+                return TallyClient.Send(TallyXml.Form26AsTdsVoucherImport(input), port, 120000);
             });
         }
 
@@ -30,28 +30,8 @@ namespace OfflineTallyConnector
             int port = ValidateTallyPort(input.tallyPort);
             ValidateUnique26AsTransactions(input.transactions);
             Validate26AsCommissionLedger(input, port);
-            PostJournaled(PostingJournal.Form26AsJvSignature(input), input.company, input.transactions.Count, input.allowDuplicates, port, stream,
-                delegate { return TallyXml.Form26AsCommissionJvImport(input); });
-        }
-
-        // Posts one import unless the posting journal already holds the batch (409), and records it.
-        private void PostJournaled(string signature, string company, int rows, bool allowDuplicates, int port, Stream stream, Func<string> buildImport)
-        {
-            if (!allowDuplicates && (PostingJournal.Contains(signature) || !PostingJournal.TryBegin(signature)))
-            {
-                WriteJson(stream, 409, new ApiResult(false, "This batch was already posted to Tally (or is being posted). Duplicate vouchers were blocked."));
-                return;
-            }
-            try
-            {
-                ImportResult result = TallyXml.ParseImportResult(TallyClient.Send(buildImport(), port, 120000));
-                if (result.Created > 0) PostingJournal.Append(signature, company, rows, result.Created);
-                WriteJson(stream, 200, result);
-            }
-            finally
-            {
-                if (!allowDuplicates) PostingJournal.End(signature);
-            }
+            PostOnce(PostingJournal.Form26AsJvSignature(input), input.allowDuplicates, input.company, input.transactions.Count, stream,
+                delegate { return TallyClient.Send(TallyXml.Form26AsCommissionJvImport(input), port, 120000); });
         }
 
         private void Compare26As(Form26AsCompareRequest input, Stream stream)

@@ -30,8 +30,8 @@ namespace OfflineTallyConnector.Tests
                 "{\"date\":\"15-Jul-2024\",\"partyName\":\"Sharma Stores Pvt Ltd\",\"tan\":\"mums 12345 a\",\"section\":\"194C\",\"reference\":\"Q2-1\",\"amount\":1200}," +
                 "{\"date\":\"2024-07-20\",\"partyName\":\"Verma Agencies\",\"tan\":\"PNEV11111C\",\"section\":\"194H\",\"reference\":\"Q2-2\",\"amount\":800}]}";
             Dictionary<string, object> posted = _connector.Post("/api/26as/post", batch);
-            Assert.Equal(true, posted["Success"]);
-            Assert.Equal(2, posted["Created"]);
+            Assert.Equal(true, posted["success"]);
+            Assert.Equal(2, posted["created"]);
 
             List<AutoLedgerMaster> ledgers = TallyXml.ParseAutoLedgers(TallyClient.Send(TallyXml.AutoLedgerListRequest(Company), _connector.TallyPort, 5000));
             Assert.Single(ledgers, ledger => ledger.name == "Verma Agencies" && ledger.parent == "Sundry Debtors");
@@ -47,8 +47,8 @@ namespace OfflineTallyConnector.Tests
         {
             Dictionary<string, object> posted = _connector.Post("/api/26as/jv", "{\"tallyPort\":" + _connector.TallyPort + ",\"company\":\"" + Company + "\",\"commissionLedger\":\"commission received\"," +
                 "\"transactions\":[{\"date\":\"2024-08-01\",\"partyLedger\":\"Gupta Traders\",\"tan\":\"DELG54321B\",\"section\":\"194H\",\"amount\":5000}]}");
-            Assert.Equal(true, posted["Success"]);
-            Assert.Equal(1, posted["Created"]);
+            Assert.Equal(true, posted["success"]);
+            Assert.Equal(1, posted["created"]);
         }
 
         [Fact]
