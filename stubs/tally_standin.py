@@ -14,7 +14,8 @@ vouchers as the elements Tally imports and exports.
                      (ACTION="Delete"), answered with Tally's RESPONSE counts; masters are
                      found by name, vouchers by MASTERID or GUID, and every voucher gets
                      Tally's MASTERID, GUID and a new ALTERID; a voucher naming a ledger or
-                     stock item the company lacks is rejected
+                     stock item the company lacks is rejected, and so is an object whose
+                     BASEUNITS or quantity ("5 Box") names a unit the company lacks
   SVFROMDATE/SVTODATE narrow a VOUCHER collection to the period (DATE, yyyymmdd)
 A company that is not open answers "Could not set 'SVCurrentCompany' ...".
 
@@ -31,6 +32,7 @@ from xml.sax.saxutils import escape
 
 BUILT_IN = {"LIST OF COMPANIES": "COMPANY"}
 VOUCHER_REFERENCES = {"LEDGERNAME": "LEDGER", "PARTYLEDGERNAME": "LEDGER", "STOCKITEMNAME": "STOCKITEM"}
+UNIT_QUANTITIES = ("ACTUALQTY", "BILLEDQTY")
 
 
 class TallyError(Exception):
@@ -243,6 +245,7 @@ class Request:
                 reference = (element.text or "").strip()
                 if wanted and reference and not any(same(object_name(o), reference) for o in company.findall(wanted)):
                     raise TallyError("%s '%s' does not exist!" % (wanted.title().replace("Stockitem", "Stock Item"), reference))
+        check_units(company, obj)
         stored = ET.fromstring(ET.tostring(obj))
         stored.attrib.pop("ACTION", None)
         if obj.tag == "VOUCHER":
@@ -251,6 +254,15 @@ class Request:
             company.remove(existing[0])
         company.append(stored)
         return "ALTERED" if existing else "CREATED"
+
+
+def check_units(company, obj):
+    """A stock item's BASEUNITS and a quantity's unit ("5 Box") must be units of the company."""
+    for element in obj.iter():
+        value = (element.text or "").strip()
+        unit = value if element.tag == "BASEUNITS" else value.split(None, 1)[1] if element.tag in UNIT_QUANTITIES and " " in value else ""
+        if unit and not any(same(object_name(u), unit) for u in company.findall("UNIT")):
+            raise TallyError("Unit '%s' does not exist!" % unit)
 
 
 class Handler(BaseHTTPRequestHandler):

@@ -31,6 +31,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/tally/license") ReadTallyLicense(ReadJson<PortRequest>(request) ?? new PortRequest(), stream);
                 else if (path == "/api/company-config/save") SaveCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
                 else if (path == "/api/company-config/load") LoadCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
+                else if (path == "/api/busy/convert") StartBusyConversion(ReadJson<BusyConversionRequest>(request), stream);
+                else if (path == "/api/busy/convert/status") BusyConversionStatus(ReadJson<BusyJobRequest>(request), stream);
+                else if (path == "/api/busy/file") DownloadBusyFile(ReadJson<BusyFileRequest>(request), stream);
+                else if (path == "/api/busy/post") StartBusyPosting(ReadJson<BusyPostRequest>(request), stream);
+                else if (path == "/api/busy/post/status") BusyPostingStatus(ReadJson<BusyJobRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }

@@ -324,12 +324,6 @@ namespace OfflineTallyConnector
         public static List<TdsDeductorLedger> ParseTdsDeductorLedgers(string response) { throw new NotImplementedException(); }
         public static string BuildSupplierLedgerImport(string company, List<SupplierLedger> ledgers) { throw new NotImplementedException(); }
 
-        // BUSY (J12-J14)
-        public static string BusyMasterListRequest(string company, string tallyType, string collectionName) { throw new NotImplementedException(); }
-        public static string BusyVoucherReferenceRequest(string company, int year) { throw new NotImplementedException(); }
-        public static HashSet<string> ParseBusyVoucherReferences(string response) { throw new NotImplementedException(); }
-        public static string BuildBusyNosUnitImport(string company) { throw new NotImplementedException(); }
-
         // GST filing status, NCE, CA report (J5, J15, J16)
         public static string GstFilingStatusCollectionRequest(string company) { throw new NotImplementedException(); }
         public static string GstFilingStatusRefreshRequest(string company, string partyName, string gstin) { throw new NotImplementedException(); }
