@@ -7,9 +7,9 @@ $Name (so "SELECT $Name FROM Company" works), readable by the MariaDB user "tall
 password). Then writes the unixODBC DSN TallyODBC_<port> (Debian's "MariaDB Unicode" driver)
 into the odbc.ini given by --odbc-ini (default: $ODBCINI, else ~/.odbc.ini). It needs a running
 MariaDB server and its root account through the local socket. Run it again after a company
-is opened or closed in the Tally stand-in.
+is opened or closed in the Tally stand-in; --remove drops the database and the DSN.
 
-Usage: python3 stubs/tally_odbc.py --tally-port 9000 [--odbc-ini FILE]
+Usage: python3 stubs/tally_odbc.py --tally-port 9000 [--odbc-ini FILE] [--remove]
 """
 import argparse
 import configparser
@@ -58,7 +58,10 @@ def write_dsn(path, port, database):
     config = configparser.ConfigParser(interpolation=None)
     config.optionxform = str
     config.read(path)
-    config["TallyODBC_%d" % port] = {"Driver": "MariaDB Unicode", "Server": "localhost", "User": "tally", "Database": database}
+    if database:
+        config["TallyODBC_%d" % port] = {"Driver": "MariaDB Unicode", "Server": "localhost", "User": "tally", "Database": database}
+    else:
+        config.remove_section("TallyODBC_%d" % port)
     os.makedirs(os.path.dirname(os.path.abspath(path)), exist_ok=True)
     with open(path, "w") as target:
         config.write(target)
@@ -68,7 +71,12 @@ def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--tally-port", type=int, default=9000)
     parser.add_argument("--odbc-ini", default=os.environ.get("ODBCINI") or os.path.expanduser("~/.odbc.ini"))
+    parser.add_argument("--remove", action="store_true")
     args = parser.parse_args()
+    if args.remove:
+        subprocess.run(["mariadb", "--user=root", "-e", "DROP DATABASE IF EXISTS tallyodbc_%d" % args.tally_port], check=True)
+        write_dsn(args.odbc_ini, args.tally_port, None)
+        return
     companies = open_companies(args.tally_port)
     write_dsn(args.odbc_ini, args.tally_port, fill(args.tally_port, companies))
     print("Tally ODBC stand-in: DSN TallyODBC_%d in %s lists %d open compan%s" % (
