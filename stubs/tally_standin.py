@@ -15,7 +15,8 @@ vouchers as the elements Tally imports and exports.
                      found by name, vouchers by MASTERID or GUID, and every voucher gets
                      Tally's MASTERID, GUID and a new ALTERID; a voucher naming a ledger or
                      stock item the company lacks is rejected, and so is a USER whose USERROLE
-                     the company lacks (Owner is Tally's predefined role of every company)
+                     the company lacks (Owner is Tally's predefined role of every company) and an
+                     object whose BASEUNITS or quantity ("5 Box") names a unit the company lacks
   SVFROMDATE/SVTODATE narrow a VOUCHER collection to the period (DATE, yyyymmdd)
 A company that is not open answers "Could not set 'SVCurrentCompany' ...".
 
@@ -32,6 +33,7 @@ from xml.sax.saxutils import escape
 
 BUILT_IN = {"LIST OF COMPANIES": "COMPANY"}
 VOUCHER_REFERENCES = {"LEDGERNAME": "LEDGER", "PARTYLEDGERNAME": "LEDGER", "STOCKITEMNAME": "STOCKITEM"}
+UNIT_QUANTITIES = ("ACTUALQTY", "BILLEDQTY")
 
 
 class TallyError(Exception):
@@ -246,6 +248,7 @@ class Request:
                     raise TallyError("%s '%s' does not exist!" % (wanted.title().replace("Stockitem", "Stock Item"), reference))
         if obj.tag == "USER":
             self.check_role(company, text(obj, "USERROLE"))
+        check_units(company, obj)
         stored = ET.fromstring(ET.tostring(obj))
         stored.attrib.pop("ACTION", None)
         if obj.tag == "VOUCHER":
@@ -258,6 +261,15 @@ class Request:
     def check_role(self, company, role):
         if not same(role, "Owner") and not any(same(object_name(o), role) for o in company.findall("USERROLE")):
             raise TallyError("User Role '%s' does not exist!" % role)
+
+
+def check_units(company, obj):
+    """A stock item's BASEUNITS and a quantity's unit ("5 Box") must be units of the company."""
+    for element in obj.iter():
+        value = (element.text or "").strip()
+        unit = value if element.tag == "BASEUNITS" else value.split(None, 1)[1] if element.tag in UNIT_QUANTITIES and " " in value else ""
+        if unit and not any(same(object_name(u), unit) for u in company.findall("UNIT")):
+            raise TallyError("Unit '%s' does not exist!" % unit)
 
 
 class Handler(BaseHTTPRequestHandler):

@@ -44,6 +44,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/bank-transfer/preview") PreviewBankTransfer(ReadJson<BankTransferRequest>(request), stream);
                 else if (path == "/api/bank-transfer/post") PostBankTransfer(ReadJson<BankTransferRequest>(request), stream);
                 else if (path == "/api/bank/post") PostBankStatement(ReadJson<PostRequest>(request), stream);
+                else if (path == "/api/busy/convert") StartBusyConversion(ReadJson<BusyConversionRequest>(request), stream);
+                else if (path == "/api/busy/convert/status") BusyConversionStatus(ReadJson<BusyJobRequest>(request), stream);
+                else if (path == "/api/busy/file") DownloadBusyFile(ReadJson<BusyFileRequest>(request), stream);
+                else if (path == "/api/busy/post") StartBusyPosting(ReadJson<BusyPostRequest>(request), stream);
+                else if (path == "/api/busy/post/status") BusyPostingStatus(ReadJson<BusyJobRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }
