@@ -16,6 +16,13 @@ vouchers as the elements Tally imports and exports.
                      Tally's MASTERID, GUID and a new ALTERID; a voucher naming a ledger or
                      stock item the company lacks is rejected
   SVFROMDATE/SVTODATE narrow a VOUCHER collection to the period (DATE, yyyymmdd)
+  Balances           $ClosingBalance of a ledger (its OPENINGBALANCE plus the voucher entries up
+                     to SVTODATE; Dr is negative) and $ClosingBalance / $ClosingValue of a stock
+                     item (quantity and average-cost value), in FETCH or COMPUTE
+  Export Data HTML   (SVEXPORTFORMAT $$SysName:HTML) "Trial Balance" or "Day Book" of the
+                     company, rendered from the store as a plain HTML table
+  GST filing status  Export Data "GST Return Filing Status" for SVGSTIN answers the seed's
+                     GSTPORTAL FILING records of that GSTIN (the GST portal Tally would ask)
 A company that is not open answers "Could not set 'SVCurrentCompany' ...".
 
 Usage: python3 stubs/tally_standin.py [--port 9000] [--seed stubs/tally-seed.xml]
@@ -56,6 +63,7 @@ class Store:
         self.lock = threading.Lock()
         self.licence = root.find("LICENCE")
         self.companies = root.findall("COMPANY")
+        self.portal = root.findall("GSTPORTAL/FILING")
         self.last_id = 0
         for voucher in root.iter("VOUCHER"):
             self.identify(voucher, loading=True)
@@ -126,8 +134,19 @@ class Request:
             return self.store.licence_info(formula.split(":", 1)[1])
         if formula.startswith("$"):
             field = formula[1:].upper()
-            return object_name(obj) if field == "NAME" else text(obj, field)
+            return object_name(obj) if field == "NAME" else self.method(obj, field)
         return formula
+
+    def method(self, obj, field):
+        """A stored field of the object, or a balance Tally computes for the period."""
+        if obj is None or obj.tag not in ("LEDGER", "STOCKITEM") or field not in ("CLOSINGBALANCE", "CLOSINGVALUE"):
+            return text(obj, field)
+        company = self.store.company(self.variables.get("SVCURRENTCOMPANY"))
+        return balances(company, obj, self.variables.get("SVTODATE")).get(field, "")
+
+    def period_vouchers(self, company):
+        first, last = self.variables.get("SVFROMDATE") or "0", self.variables.get("SVTODATE") or "99999999"
+        return [v for v in company.findall("VOUCHER") if first <= text(v, "DATE") <= last]
 
     def holds(self, formula, obj):
         match = re.match(r"^\$\$IsEqual:([^:]+):(.+)$", formula.strip(), re.I) or re.match(r"^(.+?)\s*=\s*(.+)$", formula.strip())
@@ -143,6 +162,8 @@ class Request:
                 data = "<COLLECTION>%s</COLLECTION>" % "".join(self.collection())
             elif self.type == "function":
                 data = self.function()
+            elif self.type == "data" and "HTML" in self.variables.get("SVEXPORTFORMAT", "").upper():
+                return self.html_report()
             elif self.type == "data":
                 return "<ENVELOPE>%s</ENVELOPE>" % self.report()
             else:
@@ -174,12 +195,22 @@ class Request:
             for compute in (definition.findall("COMPUTE") if definition is not None else []):
                 field, formula = (compute.text or "").split(":", 1)
                 ET.SubElement(copy, re.sub(r"\s+", "", field).upper()).text = self.value(formula, obj)
+            self.fetch_balances(definition, obj, copy)
             rendered.append(ET.tostring(copy, encoding="unicode"))
         return rendered
+
+    def fetch_balances(self, definition, obj, copy):
+        fetched = ",".join(f.text or "" for f in (definition.findall("FETCH") if definition is not None else [])).upper()
+        for field in ("CLOSINGBALANCE", "CLOSINGVALUE"):
+            if field in re.split(r"\s*,\s*", fetched) and obj.tag in ("LEDGER", "STOCKITEM"):
+                for old in copy.findall(field):
+                    copy.remove(old)
+                ET.SubElement(copy, field).text = self.method(obj, field)
 
     def company_object(self, company):
         element = ET.Element("COMPANY", NAME=company.get("NAME"))
         ET.SubElement(element, "NAME").text = company.get("NAME")
+        element.extend(company.findall("PROFILE/*"))
         return element
 
     def function(self):
@@ -191,6 +222,8 @@ class Request:
     def report(self):
         if same(self.id, "List of Companies"):
             return "".join(ET.tostring(self.company_object(c), encoding="unicode") for c in self.store.open_companies())
+        if same(self.id, "GST Return Filing Status"):
+            return self.filing_status()
         if self.definition("REPORT", self.id) is None:
             raise TallyError("Report '%s' does not exist." % self.id)
         fields = []
@@ -198,6 +231,42 @@ class Request:
             tag = text(field, "XMLTAG") or field.get("NAME").upper()
             fields.append("<%s>%s</%s>" % (tag, escape(self.value(text(field, "SET"), None)), tag))
         return "".join(fields)
+
+    def filing_status(self):
+        """What the GST portal holds for SVGSTIN, asked through an open company."""
+        self.store.company(self.variables.get("SVCURRENTCOMPANY"))
+        records = [r for r in self.store.portal if same(r.get("GSTIN"), self.variables.get("SVGSTIN"))]
+        return "<RETURNCOUNT>%d</RETURNCOUNT>%s" % (len(records), "".join(
+            "<GSTFILINGSTATUS.LIST>%s</GSTFILINGSTATUS.LIST>" % "".join(
+                "<%s>%s</%s>" % (key, escape(value), key) for key, value in r.attrib.items() if key != "GSTIN")
+            for r in records))
+
+    def html_report(self):
+        company = self.store.company(self.variables.get("SVCURRENTCOMPANY"))
+        if same(self.id, "Trial Balance"):
+            head, rows, total = ["Particulars", "Debit", "Credit"], [], [0.0, 0.0]
+            for ledger in company.findall("LEDGER"):
+                closing = number(balances(company, ledger, self.variables.get("SVTODATE"))["CLOSINGBALANCE"])
+                if closing:
+                    total[closing > 0] += abs(closing)
+                    rows.append([object_name(ledger), "%.2f" % -closing if closing < 0 else "", "%.2f" % closing if closing > 0 else ""])
+            stock = -sum(number(text(item, "OPENINGVALUE")) for item in company.findall("STOCKITEM"))
+            if stock:
+                total[0] += stock
+                rows.insert(0, ["Opening Stock", "%.2f" % stock, ""])
+            rows.append(["Grand Total", "%.2f" % total[0], "%.2f" % total[1]])
+        elif same(self.id, "Day Book"):
+            head = ["Date", "Particulars", "Vch Type", "Vch No.", "Amount"]
+            rows = [[text(v, "DATE"), text(v, "PARTYLEDGERNAME") or next((text(e, "LEDGERNAME") for e in v.iter() if text(e, "LEDGERNAME")), ""),
+                     text(v, "VOUCHERTYPENAME"), text(v, "VOUCHERNUMBER"),
+                     "%.2f" % sum(max(number(text(e, "AMOUNT")), 0) for e in v.iter() if text(e, "LEDGERNAME"))]
+                    for v in self.period_vouchers(company)]
+        else:
+            raise TallyError("Report '%s' does not exist." % self.id)
+        cells = lambda tag, values: "<tr>%s</tr>" % "".join("<%s>%s</%s>" % (tag, escape(v), tag) for v in values)
+        title = escape("%s - %s" % (company.get("NAME"), self.id))
+        return "<html><head></head><body><h3>%s</h3><table border=\"1\">%s%s</table></body></html>" % (
+            title, cells("th", head), "".join(cells("td", row) for row in rows))
 
     def import_data(self):
         counts = {"CREATED": 0, "ALTERED": 0, "DELETED": 0, "ERRORS": 0}
@@ -251,6 +320,30 @@ class Request:
             company.remove(existing[0])
         company.append(stored)
         return "ALTERED" if existing else "CREATED"
+
+
+def number(value):
+    match = re.search(r"-?\d+(\.\d+)?", (value or "").replace(",", ""))
+    return float(match.group()) if match else 0.0
+
+
+def balances(company, obj, last):
+    """Closing balance of a ledger, or closing quantity and average-cost value of a stock item,
+    after the company's vouchers dated up to `last` (Tally's signs: Dr and inward value negative)."""
+    entries = [e for v in company.findall("VOUCHER") if text(v, "DATE") <= (last or "99999999") for e in v.iter()]
+    name = object_name(obj)
+    if obj.tag == "LEDGER":
+        return {"CLOSINGBALANCE": "%.2f" % (number(text(obj, "OPENINGBALANCE")) + sum(
+            number(text(e, "AMOUNT")) for e in entries if same(text(e, "LEDGERNAME"), name)))}
+    quantity, value = number(text(obj, "OPENINGBALANCE")), -number(text(obj, "OPENINGVALUE"))
+    inward = [quantity, value]
+    for entry in (e for e in entries if same(text(e, "STOCKITEMNAME"), name)):
+        moved, amount = number(text(entry, "ACTUALQTY") or text(entry, "BILLEDQTY")), number(text(entry, "AMOUNT"))
+        quantity += moved if amount < 0 else -moved
+        if amount < 0:
+            inward = [inward[0] + moved, inward[1] - amount]
+    rate = inward[1] / inward[0] if inward[0] else 0.0
+    return {"CLOSINGBALANCE": "%.2f %s" % (quantity, text(obj, "BASEUNITS")), "CLOSINGVALUE": "%.2f" % -(quantity * rate)}
 
 
 class Handler(BaseHTTPRequestHandler):

@@ -31,6 +31,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/tally/license") ReadTallyLicense(ReadJson<PortRequest>(request) ?? new PortRequest(), stream);
                 else if (path == "/api/company-config/save") SaveCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
                 else if (path == "/api/company-config/load") LoadCompanyConfig(ReadJson<CompanyLedgerConfigRequest>(request), stream);
+                else if (path == "/api/gst-filing/status") GstFilingStatus(ReadJson<GstFilingStatusRefreshRequest>(request), stream);
+                else if (path == "/api/gst-filing/refresh") StartGstFilingRefresh(ReadJson<GstFilingStatusRefreshRequest>(request), stream);
+                else if (path == "/api/gst-filing/refresh/status") GstFilingRefreshStatus(stream);
+                else if (path == "/api/nce/financials") NceFinancials(ReadJson<NceFinancialsRequest>(request), stream);
+                else if (path == "/api/ca-report") CaReport(ReadJson<CaReportRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }

@@ -330,20 +330,6 @@ namespace OfflineTallyConnector
         public static HashSet<string> ParseBusyVoucherReferences(string response) { throw new NotImplementedException(); }
         public static string BuildBusyNosUnitImport(string company) { throw new NotImplementedException(); }
 
-        // GST filing status, NCE, CA report (J5, J15, J16)
-        public static string GstFilingStatusCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string GstFilingStatusRefreshRequest(string company, string partyName, string gstin) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingStatusRows(string response) { throw new NotImplementedException(); }
-        public static void ThrowIfTallyActionFailed(string response, string partyName) { throw new NotImplementedException(); }
-        public static int ParseGstFilingRefreshCount(string response) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingLiveRows(string response, GstFilingStatusRow party) { throw new NotImplementedException(); }
-        public static string NceCompanyProfileRequest(string company) { throw new NotImplementedException(); }
-        public static string NceGroupCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string NceLedgerCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string NceStockCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string NceVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static NceSnapshot BuildNceSnapshot(string company, string fromDate, string toDate, string companyProfile, string groupCollection, string ledgerCollection, string voucherCollection, string stockCollection) { throw new NotImplementedException(); }
-
         // Intercompany and bank transfer, bank posting (J20-J22)
         public static string FifoGroupCollectionRequest(string company) { throw new NotImplementedException(); }
         public static List<AutoLedgerMaster> FilterBankLedgers(List<AutoLedgerMaster> ledgers, List<IntercompanyGroupMaster> groups) { throw new NotImplementedException(); }
