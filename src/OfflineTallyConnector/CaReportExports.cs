@@ -17,8 +17,8 @@ namespace OfflineTallyConnector
             // with an agreeing UTF-8 declaration.
             html = Regex.Replace(
                 html,
-                "charset\\s*=\\s*[\"']?utf-16[\"']?",
-                "charset=\"utf-8\"",
+                "charset\\s*=\\s*([\"']?)utf-16\\1",
+                "charset=$1utf-8$1",
                 RegexOptions.IgnoreCase);
             if (html.IndexOf("<meta", StringComparison.OrdinalIgnoreCase) < 0)
             {
