@@ -41,13 +41,13 @@ namespace OfflineTallyConnector
             {
                 if (GstBulkJob == null || GstBulkJob.state == "completed" || GstBulkJob.state == "failed")
                 {
-                    job = new GstFilingStatusBulkJob
+                    GstFilingStatusBulkJob started = new GstFilingStatusBulkJob
                     {
                         id = Guid.NewGuid().ToString("N"), company = company, partyType = string.IsNullOrWhiteSpace(input.partyType) ? "All" : input.partyType.Trim(), tallyPort = port,
                         state = "queued", currentParty = string.Empty, message = "Reading GSTIN parties from Tally...", startedAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture), failures = new List<string>()
                     };
-                    GstBulkJob = job;
-                    new Thread(delegate() { ProcessGstFilingBulkJob(job); }) { IsBackground = true }.Start();
+                    GstBulkJob = started;
+                    new Thread(delegate() { ProcessGstFilingBulkJob(started); }) { IsBackground = true }.Start();
                 }
                 job = GstBulkJob;
             }
