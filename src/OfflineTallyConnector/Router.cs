@@ -49,6 +49,11 @@ namespace OfflineTallyConnector
                 else if (path == "/api/busy/file") DownloadBusyFile(ReadJson<BusyFileRequest>(request), stream);
                 else if (path == "/api/busy/post") StartBusyPosting(ReadJson<BusyPostRequest>(request), stream);
                 else if (path == "/api/busy/post/status") BusyPostingStatus(ReadJson<BusyJobRequest>(request), stream);
+                else if (path == "/api/gst-filing/status") GstFilingStatus(ReadJson<GstFilingStatusRefreshRequest>(request), stream);
+                else if (path == "/api/gst-filing/refresh") StartGstFilingRefresh(ReadJson<GstFilingStatusRefreshRequest>(request), stream);
+                else if (path == "/api/gst-filing/refresh/status") GstFilingRefreshStatus(stream);
+                else if (path == "/api/nce/financials") NceFinancials(ReadJson<NceFinancialsRequest>(request), stream);
+                else if (path == "/api/ca-report") CaReport(ReadJson<CaReportRequest>(request), stream);
                 else throw new FileNotFoundException("Route not found.");
             }
             catch (InvalidDataException ex) { WriteJson(stream, 422, new ApiResult(false, ex.Message)); }

@@ -318,19 +318,5 @@ namespace OfflineTallyConnector
         public static List<IntercompanyUnitMaster> ParseIntercompanyUnits(string response) { throw new NotImplementedException(); }
         public static string IntercompanyStockGroupRequest(string company) { throw new NotImplementedException(); }
         public static string BuildGstInventoryMastersImport(string company, List<IntercompanyUnitMaster> units, List<IntercompanyGroupMaster> groups, List<GstInventoryLine> items, bool alter, bool compatibility) { throw new NotImplementedException(); }
-
-        // GST filing status, NCE, CA report (J5, J15, J16)
-        public static string GstFilingStatusCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string GstFilingStatusRefreshRequest(string company, string partyName, string gstin) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingStatusRows(string response) { throw new NotImplementedException(); }
-        public static void ThrowIfTallyActionFailed(string response, string partyName) { throw new NotImplementedException(); }
-        public static int ParseGstFilingRefreshCount(string response) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingLiveRows(string response, GstFilingStatusRow party) { throw new NotImplementedException(); }
-        public static string NceCompanyProfileRequest(string company) { throw new NotImplementedException(); }
-        public static string NceGroupCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string NceLedgerCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string NceStockCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string NceVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static NceSnapshot BuildNceSnapshot(string company, string fromDate, string toDate, string companyProfile, string groupCollection, string ledgerCollection, string voucherCollection, string stockCollection) { throw new NotImplementedException(); }
     }
 }
