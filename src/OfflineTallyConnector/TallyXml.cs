@@ -293,47 +293,5 @@ namespace OfflineTallyConnector
             }
             return serials;
         }
-
-        // Written by the issues of the jobs that use them.
-
-
-        // 26AS (J9-J11)
-        public static string TdsDeductorLedgerRequest(string company) { throw new NotImplementedException(); }
-        public static List<TdsDeductorLedger> ParseTdsDeductorLedgers(string response) { throw new NotImplementedException(); }
-        public static string BuildSupplierLedgerImport(string company, List<SupplierLedger> ledgers) { throw new NotImplementedException(); }
-
-        // BUSY (J12-J14)
-        public static string BusyMasterListRequest(string company, string tallyType, string collectionName) { throw new NotImplementedException(); }
-        public static string BusyVoucherReferenceRequest(string company, int year) { throw new NotImplementedException(); }
-        public static HashSet<string> ParseBusyVoucherReferences(string response) { throw new NotImplementedException(); }
-        public static string BuildBusyNosUnitImport(string company) { throw new NotImplementedException(); }
-
-        // GST filing status, NCE, CA report (J5, J15, J16)
-        public static string GstFilingStatusCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string GstFilingStatusRefreshRequest(string company, string partyName, string gstin) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingStatusRows(string response) { throw new NotImplementedException(); }
-        public static void ThrowIfTallyActionFailed(string response, string partyName) { throw new NotImplementedException(); }
-        public static int ParseGstFilingRefreshCount(string response) { throw new NotImplementedException(); }
-        public static List<GstFilingStatusRow> ParseGstFilingLiveRows(string response, GstFilingStatusRow party) { throw new NotImplementedException(); }
-        public static string NceCompanyProfileRequest(string company) { throw new NotImplementedException(); }
-        public static string NceGroupCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static string NceLedgerCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string NceStockCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static string NceVoucherCollectionRequest(string company, string fromDate, string toDate) { throw new NotImplementedException(); }
-        public static NceSnapshot BuildNceSnapshot(string company, string fromDate, string toDate, string companyProfile, string groupCollection, string ledgerCollection, string voucherCollection, string stockCollection) { throw new NotImplementedException(); }
-
-        // Intercompany and bank transfer, bank posting (J20-J22)
-        public static string FifoGroupCollectionRequest(string company) { throw new NotImplementedException(); }
-        public static List<AutoLedgerMaster> FilterBankLedgers(List<AutoLedgerMaster> ledgers, List<IntercompanyGroupMaster> groups) { throw new NotImplementedException(); }
-        public static string IntercompanyVoucherTypeRequest(string company, string collectionName) { throw new NotImplementedException(); }
-        public static List<IntercompanyVoucherType> ParseIntercompanyVoucherTypes(string response) { throw new NotImplementedException(); }
-        public static List<IntercompanyVoucherMapping> BuildBankTransferVoucherMappings(string sourceXml, List<IntercompanyVoucherType> sourceTypes, List<IntercompanyVoucherType> targetTypes, HashSet<string> selectedBankLedgers, List<IntercompanyLedgerMapping> ledgerMappings) { throw new NotImplementedException(); }
-        public static void ValidateIntercompanyPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
-
-        // User transfer, ledger replacement, duplicates (J17-J19)
-        public static string UserTransferCompanyRolesRequest(string company) { throw new NotImplementedException(); }
-        public static string UserTransferCompanyAllRolesRequest(string company) { throw new NotImplementedException(); }
-        public static List<UserTransferRole> ParseUserTransferRoles(string response) { throw new NotImplementedException(); }
-        public static void ValidateDuplicateVoucherPeriod(string fromDate, string toDate) { throw new NotImplementedException(); }
     }
 }
