@@ -86,7 +86,8 @@ namespace OfflineTallyConnector.Tests
         [Fact]
         public void AJobWaitsWhileTallyIsUnreachableAndCanBeCancelled()
         {
-            Dictionary<string, object> job = _tally.Post("/api/gst/post", Request("{" + Sharma + ",\"number\":\"W-1\",\"date\":\"2025-11-02\",\"taxable\":100}", Ledgers).Replace(":" + _tally.TallyPort + ",", ":1,"), 202);
+            // The connector's own port does not answer Tally's XML.
+            Dictionary<string, object> job = _tally.Post("/api/gst/post", Request("{" + Sharma + ",\"number\":\"W-1\",\"date\":\"2025-11-02\",\"taxable\":100}", Ledgers).Replace(":" + _tally.TallyPort + ",", ":" + _tally.Port + ","), 202);
             Dictionary<string, object> waiting = Wait(job, "waiting");
             Assert.Contains("Could not connect to TallyPrime", (string)waiting["lastError"]);
             Assert.Equal(true, _tally.Post("/api/gst/post/cancel", "{\"jobId\":\"" + job["jobId"] + "\"}")["cancelRequested"]);
