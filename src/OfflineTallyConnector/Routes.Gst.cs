@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 namespace OfflineTallyConnector
 {
@@ -74,15 +72,6 @@ namespace OfflineTallyConnector
         {
             try
             {
-                // Each server start loads the saved jobs again (tests start several in one process): a copy read just
-                // before its job ended does not run it twice.
-                string saved = Path.Combine(GstPostingJobsFolder, job.id + ".json");
-                GstPostingJob last = File.Exists(saved) ? new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 }.Deserialize<GstPostingJob>(File.ReadAllText(saved, Encoding.UTF8)) : null;
-                if (last != null && GstPostingJobEnded(last))
-                {
-                    lock (GstPostingJobLock) GstPostingJobs[job.id] = last;
-                    return;
-                }
                 while (true)
                 {
                     try
@@ -101,7 +90,6 @@ namespace OfflineTallyConnector
                         }
                         for (int wait = 0; wait < Math.Min(120, 8 * job.retryCount); wait++)
                         {
-                            ListGstPostingJob(job);
                             if (CompleteGstPostingCancellation(job)) return;
                             Thread.Sleep(250);
                         }
@@ -118,11 +106,7 @@ namespace OfflineTallyConnector
             }
             finally
             {
-                lock (GstPostingJobLock)
-                {
-                    GstPostingWorkers.Remove(job.id);
-                    if (GstPostingJobEnded(job)) ListGstPostingJob(job);
-                }
+                lock (GstPostingJobLock) GstPostingWorkers.Remove(job.id);
             }
         }
 
@@ -157,7 +141,6 @@ namespace OfflineTallyConnector
             }
             while (job.nextIndex < job.total)
             {
-                ListGstPostingJob(job);
                 if (CompleteGstPostingCancellation(job)) return;
                 int start = job.nextIndex, end = Math.Min(job.total, start + GstPostingBatchSize), created = 0, altered = 0;
                 List<GstDocument> batch = new List<GstDocument>();
@@ -261,19 +244,7 @@ namespace OfflineTallyConnector
                 job.state = state;
                 job.stage = stage;
                 job.message = message;
-                ListGstPostingJob(job);
                 SaveGstPostingJob(job);
-            }
-        }
-
-        // Lists the worker's job in place of a copy a second load of the saved jobs listed; a cancellation sent to the copy counts.
-        private static void ListGstPostingJob(GstPostingJob job)
-        {
-            lock (GstPostingJobLock)
-            {
-                GstPostingJob listed;
-                if (GstPostingJobs.TryGetValue(job.id, out listed) && listed.cancelRequested) job.cancelRequested = true;
-                GstPostingJobs[job.id] = job;
             }
         }
 

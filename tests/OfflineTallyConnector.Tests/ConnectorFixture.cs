@@ -10,6 +10,10 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
+// The collections run one after another: every connector of the test process shares the
+// static state and the data folder of LocalServer, as one connector process would.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OfflineTallyConnector.Tests
 {
     // Starts the Tally stand-in (stubs/) with a seed of the tests' own and the real connector.
