@@ -77,7 +77,7 @@ namespace OfflineTallyConnector
                 {
                     if (entry.LocalName != "ALLLEDGERENTRIES.LIST" && entry.LocalName != "LEDGERENTRIES.LIST" && entry.LocalName != "ACCOUNTINGALLOCATIONS.LIST") continue;
                     string name = GstChild(entry, "LEDGERNAME");
-                    decimal amount = GstDecimal(GstChild(entry, "AMOUNT"));
+                    decimal amount = Amount(GstChild(entry, "AMOUNT"));
                     Gstr2BLedgerInfo ledger;
                     ledgers.TryGetValue(name, out ledger);
                     string head = ledger == null ? string.Empty : MasterNameMatchKey(ledger.gstDutyHead);
@@ -225,7 +225,7 @@ namespace OfflineTallyConnector
                     foreach (XmlElement rate in details.GetElementsByTagName("RATEDETAILS.LIST"))
                     {
                         string head = MasterNameMatchKey(GstChild(rate, "GSTRATEDUTYHEAD"));
-                        if (head == "IGST" || head == "INTEGRATEDTAX") item.gstRate = GstDecimal(GstChild(rate, "GSTRATE"));
+                        if (head == "IGST" || head == "INTEGRATEDTAX") item.gstRate = Amount(GstChild(rate, "GSTRATE"));
                     }
                 }
                 if (hsnDetails != null && GstChild(hsnDetails, "HSNCODE").Length > 0) item.hsn = GstChild(hsnDetails, "HSNCODE");
@@ -578,12 +578,6 @@ namespace OfflineTallyConnector
         {
             foreach (XmlNode node in element.ChildNodes) if (node.LocalName == tag) return node.InnerText.Trim();
             return string.Empty;
-        }
-
-        private static decimal GstDecimal(string value)
-        {
-            Match number = Regex.Match((value ?? string.Empty).Replace(",", string.Empty), @"-?[0-9]+(\.[0-9]+)?");
-            return number.Success ? decimal.Parse(number.Value, NumberStyles.Number, CultureInfo.InvariantCulture) : 0m;
         }
 
         private static string GstAmount(decimal value)

@@ -93,7 +93,7 @@ namespace OfflineTallyConnector
             {
                 List<XmlElement> entries = SourceEntries(voucher, sourceLedger);
                 if (entries.Count == 0) continue;
-                decimal amount = EntryAmount(entries[0]);
+                decimal amount = Amount(ChildText(entries[0], "AMOUNT"));
                 string reason = entries.Count > 1 ? "The ledger appears in more than one entry of this voucher."
                     : ChildText(voucher, "ISCANCELLED") == "Yes" ? "The voucher is cancelled."
                     : amount == 0 ? "The entry has no amount." : string.Empty;
@@ -130,7 +130,7 @@ namespace OfflineTallyConnector
                 decimal amount = 0;
                 foreach (XmlElement entry in LedgerEntries(voucher))
                 {
-                    decimal value = EntryAmount(entry);
+                    decimal value = Amount(ChildText(entry, "AMOUNT"));
                     if (value < 0) amount -= value;
                     entries.Add(MasterNameMatchKey(ChildText(entry, "LEDGERNAME")) + ":" + value.ToString("0.00", CultureInfo.InvariantCulture));
                 }
@@ -190,13 +190,6 @@ namespace OfflineTallyConnector
         private static List<XmlElement> SourceEntries(XmlElement voucher, string ledger)
         {
             return LedgerEntries(voucher).FindAll(delegate(XmlElement entry) { return string.Equals(ChildText(entry, "LEDGERNAME"), ledger, StringComparison.OrdinalIgnoreCase); });
-        }
-
-        // Tally writes debits as negative amounts.
-        private static decimal EntryAmount(XmlElement entry)
-        {
-            decimal value;
-            return decimal.TryParse(Regex.Replace(ChildText(entry, "AMOUNT"), "[^0-9.-]", string.Empty), NumberStyles.Number, CultureInfo.InvariantCulture, out value) ? value : 0;
         }
 
         private static long MasterId(XmlElement voucher)

@@ -198,7 +198,7 @@ namespace OfflineTallyConnector
                     name = name, parent = NceParent(ledger), groupPath = string.Join(" > ", path.ToArray()), rootGroup = path.Count > 0 ? path[0] : string.Empty, section = section,
                     alias = names.Count > 1 ? names[1].InnerText.Trim() : string.Empty, description = NceText(ledger, "DESCRIPTION"), mailingName = ChildText(ledger, "MAILINGNAME"),
                     gstin = ChildText(ledger, "PARTYGSTIN"), pan = ChildText(ledger, "INCOMETAXNUMBER"), billWise = string.Equals(NceText(ledger, "ISBILLWISEON"), "Yes", StringComparison.OrdinalIgnoreCase),
-                    openingBalance = NceAmount(NceText(ledger, "OPENINGBALANCE")), closingBalance = NceAmount(NceText(ledger, "CLOSINGBALANCE")), lastVoucherDate = string.Empty
+                    openingBalance = Amount(NceText(ledger, "OPENINGBALANCE")), closingBalance = Amount(NceText(ledger, "CLOSINGBALANCE")), lastVoucherDate = string.Empty
                 };
                 row.openingAmount = sign * row.openingBalance;
                 row.amount = sign * row.closingBalance;
@@ -215,7 +215,7 @@ namespace OfflineTallyConnector
                 {
                     NceLedgerRow row;
                     if (!ledgers.TryGetValue(ledgerName.InnerText.Trim(), out row)) continue;
-                    decimal amount = NceAmount(NceText((XmlElement)ledgerName.ParentNode, "AMOUNT"));
+                    decimal amount = Amount(NceText((XmlElement)ledgerName.ParentNode, "AMOUNT"));
                     if (amount < 0) row.debits -= amount;
                     else row.credits += amount;
                     row.movement = row.debits - row.credits;
@@ -229,8 +229,8 @@ namespace OfflineTallyConnector
             {
                 snapshot.stockItems.Add(new NceStockItem
                 {
-                    name = NameOf(item), parent = NceParent(item), unit = NceText(item, "BASEUNITS"), openingQuantity = NceAmount(NceText(item, "OPENINGBALANCE")),
-                    closingQuantity = NceAmount(NceText(item, "CLOSINGBALANCE")), openingValue = -NceAmount(NceText(item, "OPENINGVALUE")), closingValue = -NceAmount(NceText(item, "CLOSINGVALUE"))
+                    name = NameOf(item), parent = NceParent(item), unit = NceText(item, "BASEUNITS"), openingQuantity = Amount(NceText(item, "OPENINGBALANCE")),
+                    closingQuantity = Amount(NceText(item, "CLOSINGBALANCE")), openingValue = -Amount(NceText(item, "OPENINGVALUE")), closingValue = -Amount(NceText(item, "CLOSINGVALUE"))
                 });
             }
 
@@ -295,11 +295,5 @@ namespace OfflineTallyConnector
             return string.Equals(parent, "Primary", StringComparison.OrdinalIgnoreCase) ? string.Empty : parent;
         }
 
-        // Amounts and quantities as Tally writes them ("-1180.00", " 20 Nos").
-        private static decimal NceAmount(string value)
-        {
-            Match match = Regex.Match(value ?? string.Empty, "-?[0-9][0-9,]*(\\.[0-9]+)?");
-            return match.Success ? decimal.Parse(match.Value.Replace(",", string.Empty), NumberStyles.Number, CultureInfo.InvariantCulture) : 0m;
-        }
     }
 }

@@ -111,9 +111,7 @@ namespace OfflineTallyConnector
                 {
                     XmlElement entry = node as XmlElement;
                     if (entry == null || (entry.LocalName != "ALLLEDGERENTRIES.LIST" && entry.LocalName != "LEDGERENTRIES.LIST")) continue;
-                    decimal amount;
-                    decimal.TryParse(ChildText(entry, "AMOUNT"), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
-                    voucher.entries.Add(new TdsVoucherEntry { ledgerName = ChildText(entry, "LEDGERNAME"), amount = amount });
+                    voucher.entries.Add(new TdsVoucherEntry { ledgerName = ChildText(entry, "LEDGERNAME"), amount = Amount(ChildText(entry, "AMOUNT")) });
                 }
                 vouchers.Add(voucher);
             }

@@ -69,10 +69,7 @@ namespace OfflineTallyConnector
 
         public static void ValidateIntercompanyPeriod(string fromDate, string toDate)
         {
-            DateTime from, to;
-            if (!DateTime.TryParseExact(TransferPeriodDate(fromDate), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out from)) throw new InvalidDataException("Select a valid From date.");
-            if (!DateTime.TryParseExact(TransferPeriodDate(toDate), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out to)) throw new InvalidDataException("Select a valid To date.");
-            if (from > to) throw new InvalidDataException("From date cannot be after To date.");
+            if (PeriodDate(fromDate, "From") > PeriodDate(toDate, "To")) throw new InvalidDataException("From date cannot be after To date.");
         }
 
         public static string TransferVoucherRequest(string company, string fromDate, string toDate)
@@ -224,9 +221,7 @@ namespace OfflineTallyConnector
             {
                 XmlElement entry = node as XmlElement;
                 if (entry == null || (entry.Name != "ALLLEDGERENTRIES.LIST" && entry.Name != "LEDGERENTRIES.LIST")) continue;
-                decimal amount;
-                decimal.TryParse(ChildText(entry, "AMOUNT"), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
-                entries.Add(new KeyValuePair<string, decimal>(ChildText(entry, "LEDGERNAME"), amount));
+                entries.Add(new KeyValuePair<string, decimal>(ChildText(entry, "LEDGERNAME"), Amount(ChildText(entry, "AMOUNT"))));
             }
             return entries;
         }

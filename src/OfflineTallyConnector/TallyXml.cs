@@ -237,6 +237,13 @@ namespace OfflineTallyConnector
                 "<DATA>" + messages + "</DATA></BODY></ENVELOPE>";
         }
 
+        // An amount or quantity as Tally writes it ("-1,180.00", " 20 Nos"); 0 when there is none.
+        private static decimal Amount(string value)
+        {
+            Match number = Regex.Match((value ?? string.Empty).Replace(",", string.Empty), @"-?[0-9]+(\.[0-9]+)?");
+            return number.Success ? decimal.Parse(number.Value, NumberStyles.Number, CultureInfo.InvariantCulture) : 0m;
+        }
+
         // A master's name: its NAME attribute, else its first NAME element.
         private static string NameOf(XmlElement element)
         {
