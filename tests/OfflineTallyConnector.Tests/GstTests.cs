@@ -137,6 +137,11 @@ namespace OfflineTallyConnector.Tests
             AutoStockMaster bolt = StockItems().Single(item => item.name == "Plain Bolt");
             Assert.Equal(new object[] { "7318", 18m, "Taxable", "Fasteners" }, new object[] { bolt.hsn, bolt.gstRate, bolt.taxability, bolt.parent });
             Assert.Equal("K-3", Assert.Single(Vouchers("20250801", "20250831"))["invoiceNumber"]);
+
+            // Every line of an item that matches a Tally master only without punctuation takes the master's name.
+            string boltLine = "{\"stockItemName\":\"Plain-Bolt\",\"hsn\":\"7318\",\"gstRate\":18,\"unit\":\"Nos\",\"quantity\":1,\"amount\":50}";
+            Assert.Equal("completed", Post(Request("{" + Sharma + ",\"number\":\"K-4\",\"date\":\"2025-08-03\",\"taxable\":100,\"cgst\":9,\"sgst\":9,\"inventoryMode\":true,\"inventoryItems\":[" +
+                boltLine + "," + boltLine + "]}", Ledgers + ",\"createMissingStockItems\":true"))["state"]);
         }
 
         [Fact]

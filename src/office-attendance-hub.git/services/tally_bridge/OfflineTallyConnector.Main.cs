@@ -83,8 +83,13 @@ namespace OfflineTallyConnector {
                         missing.Add(pair.Value);
                         continue;
                     }
-                    // Use the Tally master's exact name in the voucher.
-                    pair.Value.stockItemName = existing.name.Trim();
+                    // Use the Tally master's exact name on every voucher line of this item.
+                    foreach (GstDocument document in input.documents) {
+                        if (document == null || document.inventoryItems == null) continue;
+                        foreach (GstInventoryLine line in document.inventoryItems) {
+                            if (string.Equals(line.stockItemName, pair.Key, StringComparison.OrdinalIgnoreCase)) line.stockItemName = existing.name.Trim();
+                        }
+                    }
                 }
                 string conflict = TallyXml.GstStockMasterConflict(existing, pair.Value);
                 if (conflict.Length > 0) {
