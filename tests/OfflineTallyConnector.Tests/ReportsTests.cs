@@ -123,6 +123,15 @@ namespace OfflineTallyConnector.Tests
             Assert.True((bool)Call("TryReserveGstLiveLookup", reserve));
             Assert.False((bool)Call("TryReserveGstLiveLookup", reserve));
             Assert.Equal(15, reserve[1]);
+
+            // A saved cache past the serializer's default 2 MB is loaded again, not dropped.
+            Call("CompleteGstLiveLookup", "Rule Co|BIG", new List<GstFilingStatusRow> { Row("Big Co", "BIG", "GSTR-1", new string('x', 2200000)) });
+            IDictionary cache = (IDictionary)typeof(LocalServer).GetField("GstLiveCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            cache.Clear();
+            typeof(LocalServer).GetField("GstLiveCacheLoaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Assert.False((bool)Call("TryReserveGstLiveLookup", reserve));
+            cache.Remove("Rule Co|BIG");
+            Call("SaveGstLiveCache");
         }
 
         [Fact]

@@ -210,7 +210,7 @@ namespace OfflineTallyConnector
             {
                 if (!File.Exists(GstLiveCacheFile)) return;
                 string json = File.ReadAllText(GstLiveCacheFile, Encoding.UTF8);
-                Dictionary<string, GstLiveCacheEntry> saved = new JavaScriptSerializer().Deserialize<Dictionary<string, GstLiveCacheEntry>>(json);
+                Dictionary<string, GstLiveCacheEntry> saved = new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 }.Deserialize<Dictionary<string, GstLiveCacheEntry>>(json);
                 if (saved == null) return;
                 foreach (var item in saved)
                     if (!string.IsNullOrWhiteSpace(item.Key) && item.Value != null)
