@@ -40,13 +40,13 @@ namespace OfflineTallyConnector
         {
             string html = Encoding.UTF8.GetString(htmlBytes == null ? new byte[0] : htmlBytes);
             List<string> lines = HtmlLines(html);
-            if (lines.Count == 0) lines.Add("No rows were returned for this report.");
             string heading = string.IsNullOrWhiteSpace(title) ? "CA/GSTP Report" : title.Trim();
             if (lines.Count > 0 && heading.IndexOf('_') >= 0)
             {
                 heading = lines[0];
                 lines.RemoveAt(0);
             }
+            if (lines.Count == 0) lines.Add("No rows were returned for this report.");
             const int rowsPerPage = 62;
             List<List<string>> pages = new List<List<string>>();
             for (int index = 0; index < lines.Count; index += rowsPerPage)

@@ -171,6 +171,12 @@ namespace OfflineTallyConnector.Tests
             Assert.Contains("/Count 3", pdf);
             Assert.Contains("(Trial Balance    Page 3 of 3) Tj", pdf);
             Assert.Contains("(Row 130 | \\(a\\\\b\\) ?5) Tj", pdf);
+
+            // A report id for a title, and a report of its heading line alone: one page that says so.
+            pdf = Encoding.ASCII.GetString(CaReportExports.ToPdf(Encoding.UTF8.GetBytes("<h3>Acme - Day Book</h3><table></table>"), "Day_Book"));
+            Assert.Contains("/Count 1", pdf);
+            Assert.Contains("(Acme - Day Book    Page 1 of 1) Tj", pdf);
+            Assert.Contains("(No rows were returned for this report.) Tj", pdf);
         }
 
         [Fact]
