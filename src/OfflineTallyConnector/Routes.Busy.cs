@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace OfflineTallyConnector
 {
-    // BUSY (J12-J14): conversion of a BUSY folder by the BUSY converter, the converted files,
+    // BUSY: conversion of a BUSY folder by the BUSY converter, the converted files,
     // and posting them into Tally. The converter's path is the BUSY_CONVERTER environment
     // variable (default: BusyConverter.exe beside the program).
     internal sealed partial class LocalServer

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace OfflineTallyConnector
 {
-    // GST posting job, Tally GST vouchers of a period and GSTR-2B corrections (J6-J8).
+    // GST posting job, Tally GST vouchers of a period and GSTR-2B corrections.
     internal sealed partial class LocalServer
     {
         private void PostGstDocuments(GstPostRequest input, Stream stream)

@@ -4,7 +4,7 @@ using System.IO;
 
 namespace OfflineTallyConnector
 {
-    // User transfer, ledger replacement, duplicate vouchers (J17-J19).
+    // User transfer, ledger replacement, duplicate vouchers.
     internal sealed partial class LocalServer
     {
         // Every target is checked for every user's role before any user is created.

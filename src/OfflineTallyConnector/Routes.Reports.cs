@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace OfflineTallyConnector
 {
-    // GST filing status of parties (J15), NCE financial statements (J5) and the CA/GSTP report export (J16).
+    // GST filing status of parties, NCE financial statements and the CA/GSTP report export.
     internal sealed partial class LocalServer
     {
         private void GstFilingStatus(GstFilingStatusRefreshRequest input, Stream stream)

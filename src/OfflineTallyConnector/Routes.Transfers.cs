@@ -4,7 +4,7 @@ using System.IO;
 
 namespace OfflineTallyConnector
 {
-    // Intercompany voucher transfer (J20), bank transaction transfer (J21), bank statement posting (J22).
+    // Intercompany voucher transfer, bank transaction transfer, bank statement posting.
     internal sealed partial class LocalServer
     {
         private void PreviewIntercompanyTransfer(IntercompanyTransferRequest input, Stream stream)

@@ -6,7 +6,7 @@ using System.Xml;
 
 namespace OfflineTallyConnector
 {
-    // BUSY (J12-J14): the masters and BUSY vouchers already in Tally, and the fallback unit.
+    // BUSY: the masters and BUSY vouchers already in Tally, and the fallback unit.
     internal static partial class TallyXml
     {
         public static string BusyMasterListRequest(string company, string tallyType, string collectionName)

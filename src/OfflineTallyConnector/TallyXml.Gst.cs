@@ -8,7 +8,7 @@ using System.Xml;
 
 namespace OfflineTallyConnector
 {
-    // GST posting, Tally GST vouchers of a period and GSTR-2B corrections (J6-J8).
+    // GST posting, Tally GST vouchers of a period and GSTR-2B corrections.
     internal static partial class TallyXml
     {
         private static readonly decimal[] GstStandardRates = { 0m, 0.1m, 0.25m, 1m, 1.5m, 3m, 5m, 6m, 7.5m, 12m, 18m, 28m, 40m };

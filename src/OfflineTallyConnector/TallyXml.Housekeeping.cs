@@ -9,7 +9,7 @@ using System.Xml;
 
 namespace OfflineTallyConnector
 {
-    // User transfer, ledger replacement, duplicates (J17-J19)
+    // User transfer, ledger replacement, duplicates
     internal static partial class TallyXml
     {
         // The company's user roles (security levels) with all their fields.

@@ -7,7 +7,7 @@ using System.Xml;
 
 namespace OfflineTallyConnector
 {
-    // GST filing status of parties (J15), NCE financial statements (J5) and the CA/GSTP report export (J16).
+    // GST filing status of parties, NCE financial statements and the CA/GSTP report export.
     internal static partial class TallyXml
     {
         // Sections of the ICAI format for non-corporate entities, each with its side: A assets,

@@ -8,7 +8,7 @@ using System.Xml;
 
 namespace OfflineTallyConnector
 {
-    // Intercompany and bank transfer, bank posting (J20-J22).
+    // Intercompany and bank transfer, bank posting.
     internal static partial class TallyXml
     {
         private static readonly string[] BankGroups = { "Bank Accounts", "Bank OD A/c" };

@@ -17,7 +17,7 @@ namespace OfflineTallyConnector.Tests
     [CollectionDefinition("gst")]
     public sealed class GstCollection : ICollectionFixture<GstFixture> { }
 
-    // GST posting (J6), GST vouchers (J7), GSTR-2B corrections (J8) and their rules; a month a test.
+    // GST posting, GST vouchers, GSTR-2B corrections and their rules; a month a test.
     [Collection("gst")]
     public sealed class GstTests
     {

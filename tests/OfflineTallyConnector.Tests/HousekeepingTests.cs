@@ -9,7 +9,7 @@ namespace OfflineTallyConnector.Tests
     [CollectionDefinition("housekeeping")]
     public sealed class HousekeepingCollection : ICollectionFixture<HousekeepingFixture> { }
 
-    // User transfer, ledger replacement and duplicate vouchers (J17-J19); each test keeps to its own vouchers' month.
+    // User transfer, ledger replacement and duplicate vouchers; each test keeps to its own vouchers' month.
     [Collection("housekeeping")]
     public sealed class HousekeepingTests
     {

@@ -14,7 +14,7 @@ namespace OfflineTallyConnector.Tests
     [CollectionDefinition("reports")]
     public sealed class ReportsCollection : ICollectionFixture<ReportsFixture> { }
 
-    // GST filing status (J15), NCE financial statements (J5) and CA report export (J16), through the running connector.
+    // GST filing status, NCE financial statements and CA report export, through the running connector.
     [Collection("reports")]
     public sealed class ReportJobTests
     {

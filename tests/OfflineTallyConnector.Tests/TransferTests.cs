@@ -13,7 +13,7 @@ namespace OfflineTallyConnector.Tests
     [CollectionDefinition("transfers")]
     public sealed class TransfersCollection : ICollectionFixture<TransfersFixture> { }
 
-    // Intercompany voucher transfer (J20), bank transaction transfer (J21), bank statement posting (J22).
+    // Intercompany voucher transfer, bank transaction transfer, bank statement posting.
     [Collection("transfers")]
     public sealed class TransferTests
     {
