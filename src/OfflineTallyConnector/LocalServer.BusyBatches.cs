@@ -25,9 +25,9 @@ namespace OfflineTallyConnector
                 foreach (BusyPostingRecord record in records)
                 {
                     string finalName = BusyMappedMasterName(record.type, record.name, unitMappings);
-                    HashSet<string> realExisting;
-                    if (!existing.TryGetValue(record.type, out realExisting)) { realExisting = new HashSet<string>(StringComparer.OrdinalIgnoreCase); existing[record.type] = realExisting; }
-                    if (realExisting.Contains(finalName))
+                    HashSet<string> existingNames;
+                    if (!existing.TryGetValue(record.type, out existingNames)) { existingNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase); existing[record.type] = existingNames; }
+                    if (existingNames.Contains(finalName))
                     {
                         createdKeys.Add(record.type + "\n" + finalName);
                         if (string.Equals(record.type, "UNIT", StringComparison.OrdinalIgnoreCase)) AddBusyAvailableUnit(posting, finalName);
@@ -55,9 +55,9 @@ namespace OfflineTallyConnector
                     foreach (BusyPostingRecord record in uncertainRecords)
                     {
                         string finalName = BusyMappedMasterName(record.type, record.name, unitMappings);
-                        HashSet<string> realExisting;
-                        if (!existing.TryGetValue(record.type, out realExisting)) { realExisting = new HashSet<string>(StringComparer.OrdinalIgnoreCase); existing[record.type] = realExisting; }
-                        realExisting.Add(finalName);
+                        HashSet<string> existingNames;
+                        if (!existing.TryGetValue(record.type, out existingNames)) { existingNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase); existing[record.type] = existingNames; }
+                        existingNames.Add(finalName);
                         createdKeys.Add(record.type + "\n" + finalName);
                         if (string.Equals(record.type, "UNIT", StringComparison.OrdinalIgnoreCase)) AddBusyAvailableUnit(posting, finalName);
                     }
@@ -72,22 +72,22 @@ namespace OfflineTallyConnector
                 foreach (BusyPostingRecord record in uncertainRecords)
                 {
                     string finalName = BusyMappedMasterName(record.type, record.name, unitMappings);
-                    HashSet<string> realExisting;
-                    if (!existing.TryGetValue(record.type, out realExisting)) { realExisting = new HashSet<string>(StringComparer.OrdinalIgnoreCase); existing[record.type] = realExisting; }
+                    HashSet<string> existingNames;
+                    if (!existing.TryGetValue(record.type, out existingNames)) { existingNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase); existing[record.type] = existingNames; }
                     string createdKey = record.type + "\n" + finalName;
-                    if (realExisting.Contains(finalName))
+                    if (existingNames.Contains(finalName))
                     {
                         createdKeys.Add(createdKey);
                         continue;
                     }
 
-                    string currentUnit = ApplyBusyUnitMappings(record.xml, unitMappings);
+                    string recordXml = ApplyBusyUnitMappings(record.xml, unitMappings);
                     while (true)
                     {
                         ImportResult result;
                         try
                         {
-                            string response = TallyClient.Send(currentUnit, port, 10 * 60 * 1000);
+                            string response = TallyClient.Send(recordXml, port, 10 * 60 * 1000);
                             result = TallyXml.ParseImportResult(response);
                         }
                         catch (Exception ex)
@@ -97,7 +97,7 @@ namespace OfflineTallyConnector
                         }
                         if (result.Success || result.Created + result.Altered > 0)
                         {
-                            realExisting.Add(finalName);
+                            existingNames.Add(finalName);
                             createdKeys.Add(createdKey);
                             if (string.Equals(record.type, "UNIT", StringComparison.OrdinalIgnoreCase))
                                 AddBusyAvailableUnit(posting, finalName);
@@ -108,7 +108,7 @@ namespace OfflineTallyConnector
                         // mapping and retry the same record with the mapped unit.
                         string badUnit = string.Empty;
                         bool isBadUnitError = string.Equals(record.type, "UNIT", StringComparison.OrdinalIgnoreCase)
-                            || TryBusyBadUnit(result.Message, currentUnit, out badUnit);
+                            || TryBusyBadUnit(result.Message, recordXml, out badUnit);
                         if (string.Equals(record.type, "UNIT", StringComparison.OrdinalIgnoreCase)) badUnit = record.name;
                         if (!isBadUnitError || !ApplyBusyNosFallback(posting, badUnit,
                             BusyMasterDisplayType(record.type), finalName, result.Message, nosUnit, unitMappings))
@@ -123,7 +123,7 @@ namespace OfflineTallyConnector
                             createdKeys.Add(createdKey);
                             break;
                         }
-                        currentUnit = ApplyBusyUnitMappings(record.xml, unitMappings);
+                        recordXml = ApplyBusyUnitMappings(record.xml, unitMappings);
                     }
                 }
                 lock (BusyPostingJobLock) { posting.createdMasters = createdKeys.Count; }
@@ -154,12 +154,12 @@ namespace OfflineTallyConnector
 
         private static void RefreshBusyMasterTypes(string company, int port, BusyMasterPlan plan, Dictionary<string, HashSet<string>> existing)
         {
-            int dummy;
+            int missingCount;
             foreach (string[] spec in BusyMasterSpecs())
             {
                 // A failed bulk attempt makes the old existing-master list unreliable.
                 // Refresh each type we still intend to create; failures are ignored here.
-                if (!plan.missingByType.TryGetValue(spec[0], out dummy) || dummy == 0) continue;
+                if (!plan.missingByType.TryGetValue(spec[0], out missingCount) || missingCount == 0) continue;
                 try { RefreshBusyMasterType(company, port, spec[0], spec[1], existing); }
                 catch { }
             }
@@ -172,11 +172,11 @@ namespace OfflineTallyConnector
             foreach (BusyMasterIdentity missing in plan.missing)
             {
                 string finalName = BusyMappedMasterName(missing.type, missing.name, unitMappings);
-                HashSet<string> realExisting;
+                HashSet<string> existingNames;
                 // If the replacement/exception path corrected this record and created it, it is
                 // not unresolved. BusyPostingErrorExists keeps an already logged record from
                 // being logged twice.
-                if (existing.TryGetValue(missing.type, out realExisting) && realExisting.Contains(finalName)) continue;
+                if (existing.TryGetValue(missing.type, out existingNames) && existingNames.Contains(finalName)) continue;
                 unresolved++;
                 if (!BusyPostingErrorExists(posting, BusyMasterDisplayType(missing.type), finalName))
                 {

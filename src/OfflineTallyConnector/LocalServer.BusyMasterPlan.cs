@@ -120,8 +120,8 @@ namespace OfflineTallyConnector
             {
                 List<BusyMasterXmlMessage> remaining = new List<BusyMasterXmlMessage>();
                 foreach (BusyMasterXmlMessage message in messages) if (string.Equals(message.type, spec[0], StringComparison.OrdinalIgnoreCase)) remaining.Add(message);
-                HashSet<string> batchNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (BusyMasterXmlMessage message in remaining) batchNames.Add(message.name);
+                HashSet<string> typeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (BusyMasterXmlMessage message in remaining) typeNames.Add(message.name);
                 HashSet<string> added = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 while (remaining.Count > 0)
                 {
@@ -129,7 +129,7 @@ namespace OfflineTallyConnector
                     for (int index = 0; index < remaining.Count; index++)
                     {
                         BusyMasterXmlMessage message = remaining[index];
-                        bool ready = message.parent.Length == 0 || !batchNames.Contains(message.parent) || added.Contains(message.parent) || string.Equals(message.parent, message.name, StringComparison.OrdinalIgnoreCase);
+                        bool ready = message.parent.Length == 0 || !typeNames.Contains(message.parent) || added.Contains(message.parent) || string.Equals(message.parent, message.name, StringComparison.OrdinalIgnoreCase);
                         if (!ready) continue;
                         ordered.Add(message);
                         added.Add(message.name);
@@ -151,13 +151,13 @@ namespace OfflineTallyConnector
         {
             XmlDocument copy = new XmlDocument { PreserveWhitespace = false, XmlResolver = null };
             copy.LoadXml(skeleton.OuterXml);
-            XmlNode root = copy.SelectSingleNode("//*[local-name()='REQUESTDATA']");
-            if (root == null) throw new InvalidDataException("Tally master REQUESTDATA was not found.");
+            XmlNode requestData = copy.SelectSingleNode("//*[local-name()='REQUESTDATA']");
+            if (requestData == null) throw new InvalidDataException("Tally master REQUESTDATA was not found.");
             foreach (BusyMasterXmlMessage message in messages)
             {
                 XmlDocument itemDocument = new XmlDocument { XmlResolver = null };
                 itemDocument.LoadXml(message.xml);
-                root.AppendChild(copy.ImportNode(itemDocument.DocumentElement, true));
+                requestData.AppendChild(copy.ImportNode(itemDocument.DocumentElement, true));
             }
             return copy.OuterXml;
         }

@@ -25,15 +25,15 @@ namespace OfflineTallyConnector {
             var progress = 10;
 
             var dbMatch = Regex.Match(line, @"db1(\d{4})\.bds", RegexOptions.IgnoreCase);
-            var dbCode = !dbMatch.Success ? job.years :
+            var yearLabel = !dbMatch.Success ? job.years :
                 dbMatch.Groups[1].Value + "-" + (int.Parse(dbMatch.Groups[1].Value, CultureInfo.InvariantCulture) + 1).ToString(CultureInfo.InvariantCulture).Substring(2);
 
             if (line.StartsWith("Reading ", StringComparison.OrdinalIgnoreCase)) {
                 stage = "reading"; progress = 18;
-                message = "Reading BUSY financial database " + dbCode + " in read-only mode.";
+                message = "Reading BUSY financial database " + yearLabel + " in read-only mode.";
             } else if (line.StartsWith("Using verified extraction cache", StringComparison.OrdinalIgnoreCase)) {
                 stage = "reading"; progress = 28;
-                message = "Loading verified BUSY data for " + dbCode + ".";
+                message = "Loading verified BUSY data for " + yearLabel + ".";
             } else if (line.IndexOf(" masters, ", StringComparison.OrdinalIgnoreCase) >= 0 &&
                        line.IndexOf(" vouchers", StringComparison.OrdinalIgnoreCase) >= 0) {
                 stage = "cataloguing"; progress = 48;
@@ -43,7 +43,7 @@ namespace OfflineTallyConnector {
                 message = "Building Tally masters for " + job.company + ".";
             } else if (line.StartsWith("Created 01_Masters.xml", StringComparison.OrdinalIgnoreCase)) {
                 stage = "masters"; progress = 68;
-                message = "Masters prepared. Building vouchers for " + dbCode + ".";
+                message = "Masters prepared. Building vouchers for " + yearLabel + ".";
             } else if (line.StartsWith("Created 02_Vouchers_", StringComparison.OrdinalIgnoreCase)) {
                 stage = "vouchers"; progress = 84;
                 message = line.Replace("Created ", "") + ".";
