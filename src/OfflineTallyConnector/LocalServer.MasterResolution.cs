@@ -11,7 +11,7 @@ namespace OfflineTallyConnector {
             }
 
             var requestedItems = new Dictionary<string, GstInventoryLine>(StringComparer.OrdinalIgnoreCase);
-            var earliestByName = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+            var latestDateByName = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
             var overwriteNames = new HashSet<string>(input.overwriteStockItems ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
             var explicitGstByName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (GstDocument document in input.documents) {
@@ -35,10 +35,10 @@ namespace OfflineTallyConnector {
                         }
                         explicitGstByName[name] = gstKey;
                     }
-                    DateTime earliest;
-                    if (!earliestByName.TryGetValue(name, out earliest) || docDate >= earliest) {
+                    DateTime latest;
+                    if (!latestDateByName.TryGetValue(name, out latest) || docDate >= latest) {
                         requestedItems[name] = line;
-                        earliestByName[name] = docDate;
+                        latestDateByName[name] = docDate;
                     }
                 }
             }
@@ -46,11 +46,11 @@ namespace OfflineTallyConnector {
             if (requestedItems.Count > 5000) {
                 throw new InvalidDataException("A posting request cannot create more than 5,000 stock items.");
             }
-            DateTime earliestPostingDate = DateTime.MinValue;
-            foreach (DateTime date in earliestByName.Values) if (date > earliestPostingDate) earliestPostingDate = date;
+            DateTime latestPostingDate = DateTime.MinValue;
+            foreach (DateTime date in latestDateByName.Values) if (date > latestPostingDate) latestPostingDate = date;
 
             string stocksXml = TallyClient.Send(TallyXml.AutoStockListRequest(input.company), port, 60000);
-            List<AutoStockMaster> stocks = TallyXml.ParseAutoStockItems(stocksXml, earliestPostingDate);
+            List<AutoStockMaster> stocks = TallyXml.ParseAutoStockItems(stocksXml, latestPostingDate);
             var existingByName = new Dictionary<string, AutoStockMaster>(StringComparer.OrdinalIgnoreCase);
             foreach (AutoStockMaster stock in stocks) {
                 if (stock != null && !string.IsNullOrWhiteSpace(stock.name)) existingByName[stock.name.Trim()] = stock;
@@ -71,7 +71,7 @@ namespace OfflineTallyConnector {
                 }
             }
             var missing = new List<GstInventoryLine>();
-            var conflicts = new List<GstInventoryLine>();
+            var mastersToUpdate = new List<GstInventoryLine>();
             foreach (KeyValuePair<string, GstInventoryLine> pair in requestedItems) {
                 AutoStockMaster existing;
                 if (!existingByName.TryGetValue(pair.Key, out existing)) {
@@ -107,10 +107,10 @@ namespace OfflineTallyConnector {
                     // master only. Its Tally group and unit are preserved.
                     pair.Value.stockGroup = existing.parent;
                     if (!string.IsNullOrWhiteSpace(existing.unit)) pair.Value.unit = existing.unit;
-                    conflicts.Add(pair.Value);
+                    mastersToUpdate.Add(pair.Value);
                 }
             }
-            if (missing.Count == 0 && conflicts.Count == 0) return 0;
+            if (missing.Count == 0 && mastersToUpdate.Count == 0) return 0;
 
             // A Zoho unit can be valid while absent from this Tally company.
             // Missing units are created in the same import as the new items.
@@ -168,10 +168,10 @@ namespace OfflineTallyConnector {
                     throw new InvalidDataException("Stock item creation failed before voucher posting: " + result.Message);
                 }
             }
-            if (conflicts.Count > 0) {
+            if (mastersToUpdate.Count > 0) {
                 // Existing masters are updated in place; their group is not moved.
                 string importXml = SendGstImportWithCurrentCompanyFallback(
-                    TallyXml.BuildGstInventoryMastersImport(input.company, new List<IntercompanyUnitMaster>(), new List<IntercompanyGroupMaster>(), conflicts, true, false), input.company, port, 180000);
+                    TallyXml.BuildGstInventoryMastersImport(input.company, new List<IntercompanyUnitMaster>(), new List<IntercompanyGroupMaster>(), mastersToUpdate, true, false), input.company, port, 180000);
                 ImportResult result = TallyXml.ParseImportResult(importXml);
                 if (!result.Success) {
                     throw new InvalidDataException("Stock item GST setup failed before voucher posting: " + result.Message);
@@ -180,7 +180,7 @@ namespace OfflineTallyConnector {
 
             // Confirm the required items exist before any voucher import.
             stocksXml = TallyClient.Send(TallyXml.AutoStockListRequest(input.company), port, 60000);
-            stocks = TallyXml.ParseAutoStockItems(stocksXml, earliestPostingDate);
+            stocks = TallyXml.ParseAutoStockItems(stocksXml, latestPostingDate);
             existingByName.Clear();
             foreach (AutoStockMaster stock in stocks) {
                 if (stock != null && !string.IsNullOrWhiteSpace(stock.name)) existingByName[stock.name.Trim()] = stock;
@@ -205,7 +205,7 @@ namespace OfflineTallyConnector {
                     throw new InvalidDataException("Stock item GST compatibility setup failed before voucher posting: " + result.Message);
                 }
                 stocksXml = TallyClient.Send(TallyXml.AutoStockListRequest(input.company), port, 60000);
-                stocks = TallyXml.ParseAutoStockItems(stocksXml, earliestPostingDate);
+                stocks = TallyXml.ParseAutoStockItems(stocksXml, latestPostingDate);
                 existingByName.Clear();
                 foreach (AutoStockMaster stock in stocks) {
                     if (stock != null && !string.IsNullOrWhiteSpace(stock.name)) existingByName[stock.name.Trim()] = stock;
@@ -263,9 +263,9 @@ namespace OfflineTallyConnector {
                     transaction.partyLedger = actualName;
                     continue;
                 }
-                SupplierLedger create;
-                if (!toCreate.TryGetValue(requested, out create)) {
-                    create = new SupplierLedger {
+                SupplierLedger newLedger;
+                if (!toCreate.TryGetValue(requested, out newLedger)) {
+                    newLedger = new SupplierLedger {
                         name = requested,
                         group = "Sundry Debtors",
                         country = "India",
@@ -273,9 +273,9 @@ namespace OfflineTallyConnector {
                         description = TallyXml.NormalizeTan(transaction.tan),
                         isTdsDeductable = true
                     };
-                    toCreate.Add(requested, create);
+                    toCreate.Add(requested, newLedger);
                 }
-                transaction.partyLedger = create.name;
+                transaction.partyLedger = newLedger.name;
             }
             if (toCreate.Count == 0) return;
 
