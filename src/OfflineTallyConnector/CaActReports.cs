@@ -36,7 +36,7 @@ namespace OfflineTallyConnector
     internal sealed class CaReportRequest : CompanyRequest
     {
         public string report { get; set; }
-        public string format { get; set; }           // "xlsx" | "json"
+        public string format { get; set; }           // "xls" | "xlsx" | "excel" | "pdf"
         public decimal amount { get; set; }
         public bool download { get; set; }
     }

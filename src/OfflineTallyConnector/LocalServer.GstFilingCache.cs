@@ -21,8 +21,8 @@ namespace OfflineTallyConnector
         {
             try
             {
-                string collection = TallyClient.Send(TallyXml.GstFilingStatusCollectionRequest(job.company), job.tallyPort, 180000);
-                List<GstFilingStatusRow> collectionRows = TallyXml.ParseGstFilingStatusRows(collection);
+                string collectionXml = TallyClient.Send(TallyXml.GstFilingStatusCollectionRequest(job.company), job.tallyPort, 180000);
+                List<GstFilingStatusRow> collectionRows = TallyXml.ParseGstFilingStatusRows(collectionXml);
                 MergePersistedGstLiveRows(job.company, collectionRows);
                 Dictionary<string, GstFilingStatusRow> parties = new Dictionary<string, GstFilingStatusRow>(StringComparer.OrdinalIgnoreCase);
                 foreach (GstFilingStatusRow row in collectionRows)
@@ -226,8 +226,7 @@ namespace OfflineTallyConnector
         {
             try
             {
-                string directory = Path.GetDirectoryName(GstLiveCacheFile);
-                Directory.CreateDirectory(directory);
+                Directory.CreateDirectory(Path.GetDirectoryName(GstLiveCacheFile));
                 string temporaryFile = GstLiveCacheFile + ".new";
                 JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 };
                 string json = serializer.Serialize(GstLiveCache);
@@ -275,10 +274,10 @@ namespace OfflineTallyConnector
             }
             rows.Sort((left, right) =>
             {
-                int party = StringComparer.OrdinalIgnoreCase.Compare(left.partyName, right.partyName);
-                if (party != 0) return party;
-                int type = StringComparer.OrdinalIgnoreCase.Compare(left.returnType, right.returnType);
-                return type == 0 ? StringComparer.OrdinalIgnoreCase.Compare(right.returnPeriod, left.returnPeriod) : type;
+                int byParty = StringComparer.OrdinalIgnoreCase.Compare(left.partyName, right.partyName);
+                if (byParty != 0) return byParty;
+                int byType = StringComparer.OrdinalIgnoreCase.Compare(left.returnType, right.returnType);
+                return byType == 0 ? StringComparer.OrdinalIgnoreCase.Compare(right.returnPeriod, left.returnPeriod) : byType;
             });
         }
     }
@@ -404,8 +403,7 @@ namespace OfflineTallyConnector
     {
         public static string Send(string xml, int port, int timeout)
         {
-            byte[] responseBytes = SendBytes(xml, port, timeout);
-            using (MemoryStream output = new MemoryStream(responseBytes))
+            using (MemoryStream output = new MemoryStream(SendBytes(xml, port, timeout)))
             using (StreamReader reader = new StreamReader(output, Encoding.UTF8, true))
                 return reader.ReadToEnd();
         }

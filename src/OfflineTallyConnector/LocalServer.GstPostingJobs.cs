@@ -96,9 +96,9 @@ namespace OfflineTallyConnector
             context.targetLedgers = TallyXml.ParseAutoLedgers(TallyClient.Send(
                 TallyXml.AutoLedgerListRequest(input.targetCompany), port, 60000));
             context.sourceGroups = TallyXml.ParseIntercompanyGroups(TallyClient.Send(
-                TallyXml.FifoGroupCollectionRequest(input.sourceCompany), port, 60000), "GROUP");
+                TallyXml.TransferGroupCollectionRequest(input.sourceCompany), port, 60000), "GROUP");
             context.targetGroups = TallyXml.ParseIntercompanyGroups(TallyClient.Send(
-                TallyXml.FifoGroupCollectionRequest(input.targetCompany), port, 60000), "GROUP");
+                TallyXml.TransferGroupCollectionRequest(input.targetCompany), port, 60000), "GROUP");
             context.sourceBankLedgers = TallyXml.FilterBankLedgers(context.sourceLedgers, context.sourceGroups);
             var targetBankLedgers = TallyXml.FilterBankLedgers(context.targetLedgers, context.targetGroups);
             var sourceBanksByName = new Dictionary<string, AutoLedgerMaster>(StringComparer.OrdinalIgnoreCase);

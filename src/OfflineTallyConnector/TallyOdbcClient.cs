@@ -379,14 +379,14 @@ namespace OfflineTallyConnector
         {
             if (reader.IsDBNull(index)) return 0m;
             object value = reader.GetValue(index);
-            decimal direct;
+            decimal parsed;
             try { return Convert.ToDecimal(value, CultureInfo.InvariantCulture); }
             catch
             {
                 string text = Convert.ToString(value, CultureInfo.InvariantCulture).Replace(",", string.Empty).Trim();
                 bool negative = text.StartsWith("-") || text.IndexOf(" Dr", StringComparison.OrdinalIgnoreCase) >= 0;
                 text = Regex.Replace(text, "[^0-9.]", string.Empty);
-                return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out direct) ? (negative ? -direct : direct) : 0m;
+                return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed) ? (negative ? -parsed : parsed) : 0m;
             }
         }
     }

@@ -71,7 +71,7 @@ namespace OfflineTallyConnector
             {
                 string party = GstChild(voucher, "PARTYLEDGERNAME");
                 decimal partyAmount = 0, taxable = 0;
-                decimal[] taxes = new decimal[4];
+                decimal[] taxes = new decimal[GstDutyHeads.Length];
                 bool taxDebited = false;
                 foreach (XmlElement entry in voucher.GetElementsByTagName("*"))
                 {

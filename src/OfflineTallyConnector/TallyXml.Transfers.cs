@@ -16,7 +16,7 @@ namespace OfflineTallyConnector
         // Voucher natures whose entries change sides between the two companies (a sale is the other's purchase).
         private static readonly string[][] OppositeNatures = { new[] { "Sales", "Purchase" }, new[] { "Payment", "Receipt" }, new[] { "Credit Note", "Debit Note" } };
 
-        public static string FifoGroupCollectionRequest(string company)
+        public static string TransferGroupCollectionRequest(string company)
         {
             return CollectionRequest("JalnolixFifoGroups", company, "<TYPE>Group</TYPE><FETCH>Name, Parent</FETCH>", string.Empty);
         }
@@ -101,13 +101,13 @@ namespace OfflineTallyConnector
             {
                 IntercompanyVoucherMapping mapping = TransferMapping(context.voucherMappings, ChildText(voucher, "VOUCHERTYPENAME"));
                 List<KeyValuePair<string, decimal>> entries = TransferEntries(voucher);
-                int bank = entries.FindIndex(delegate(KeyValuePair<string, decimal> entry) { return context.selectedBankLedgers.Contains(entry.Key); });
-                if (mapping == null || bank < 0) continue;
+                int bankIndex = entries.FindIndex(delegate(KeyValuePair<string, decimal> entry) { return context.selectedBankLedgers.Contains(entry.Key); });
+                if (mapping == null || bankIndex < 0) continue;
                 IntercompanyVoucherRow row = TransferRow(voucher, mapping);
-                row.sourceBankLedger = entries[bank].Key;
-                row.targetBankLedger = TransferLedger(mapping, entries[bank].Key);
+                row.sourceBankLedger = entries[bankIndex].Key;
+                row.targetBankLedger = TransferLedger(mapping, entries[bankIndex].Key);
                 row.counterLedger = entries.Find(delegate(KeyValuePair<string, decimal> entry) { return !SameTransferName(entry.Key, row.sourceBankLedger); }).Key ?? string.Empty;
-                row.amount = Math.Abs(entries[bank].Value);
+                row.amount = Math.Abs(entries[bankIndex].Value);
                 rows.Add(row);
             }
             return rows;
