@@ -88,7 +88,7 @@ namespace OfflineTallyConnector.Tests
         private string Sample { get { return Path.Combine(_busy.Stubs, "busy-sample"); } }
 
         [Fact]
-        public void J12_ConvertsABusyFolderOfTwoYears()
+        public void ConvertsABusyFolderOfTwoYears()
         {
             Dictionary<string, object> job = _busy.Convert(Sample, "2023, 2024");
             Assert.Equal("completed", job["state"]);
@@ -99,7 +99,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J13_DownloadsTheConvertedMastersForTheCompany()
+        public void DownloadsTheConvertedMastersForTheCompany()
         {
             string jobId = (string)_busy.Convert(Sample, "2023")["job_id"];
             HttpResult file = _busy.Send("POST", "/api/busy/file", "{\"jobId\":\"" + jobId + "\",\"kind\":\"masters\"}");
@@ -110,7 +110,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J14_PostsMastersThenAYearsVouchersIntoTallyOnce()
+        public void PostsMastersThenAYearsVouchersIntoTallyOnce()
         {
             string jobId = (string)_busy.Convert(Sample, "2023,2024")["job_id"];
             Dictionary<string, object> masters = _busy.PostBusy(jobId, "masters", 0);

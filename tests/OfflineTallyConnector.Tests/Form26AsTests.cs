@@ -24,7 +24,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J9_PostsTdsCreditsOnceCreatingMissingParties()
+        public void PostsTdsCreditsOnceCreatingMissingParties()
         {
             string batch = "{\"tallyPort\":" + _connector.TallyPort + ",\"company\":\"" + Company + "\",\"tdsLedger\":\"TDS Receivable\",\"transactions\":[" +
                 "{\"date\":\"15-Jul-2024\",\"partyName\":\"Sharma Stores Pvt Ltd\",\"tan\":\"mums 12345 a\",\"section\":\"194C\",\"reference\":\"Q2-1\",\"amount\":1200}," +
@@ -43,7 +43,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J10_PostsCommissionJournalsAgainstTallysLedger()
+        public void PostsCommissionJournalsAgainstTallysLedger()
         {
             Dictionary<string, object> posted = _connector.Post("/api/26as/jv", "{\"tallyPort\":" + _connector.TallyPort + ",\"company\":\"" + Company + "\",\"commissionLedger\":\"commission received\"," +
                 "\"transactions\":[{\"date\":\"2024-08-01\",\"partyLedger\":\"Gupta Traders\",\"tan\":\"DELG54321B\",\"section\":\"194H\",\"amount\":5000}]}");
@@ -52,7 +52,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J11_ComparesPortalCreditsWithTallysTdsVouchers()
+        public void ComparesPortalCreditsWithTallysTdsVouchers()
         {
             Dictionary<string, object> result = _connector.Post("/api/26as/compare", "{\"tallyPort\":" + _connector.TallyPort + ",\"company\":\"" + Company + "\",\"fromDate\":\"2024-06-01\",\"toDate\":\"2024-06-30\",\"tdsLedgers\":[\"TDS Receivable\"],\"transactions\":[" +
                 "{\"key\":\"a\",\"tan\":\"MUMS12345A\",\"amount\":1500},{\"key\":\"b\",\"tan\":\"MUMS12345A\",\"amount\":99},{\"key\":\"c\",\"tan\":\"BLRX99999Z\",\"amount\":10}]}");

@@ -31,7 +31,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J6_PostsAPurchaseBatchInABackgroundJob()
+        public void PostsAPurchaseBatchInABackgroundJob()
         {
             string batch = Request("{" + Sharma + ",\"number\":\"SS/301\",\"date\":\"2025-06-02\",\"taxable\":1000,\"cgst\":90,\"sgst\":90}," +
                 "{\"gstin\":\"29AABCV1234M1Z2\",\"tradeName\":\"Verma Agencies\",\"number\":\"VA-9\",\"date\":\"2025-06-03\",\"taxable\":2000,\"igst\":360}," +
@@ -50,7 +50,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J7_ReadsTheGstVouchersOfAPeriod()
+        public void ReadsTheGstVouchersOfAPeriod()
         {
             Dictionary<string, object> row = Assert.Single(Vouchers("20250401", "20250430"));
             Assert.Equal(new object[] { "purchase", "SS/101", "2025-04-05", "PV-1", "27AAPFS1234K1Z5", "Purchase" },
@@ -59,7 +59,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J8_CorrectsTheBillNumberAndDateFromGstr2B()
+        public void CorrectsTheBillNumberAndDateFromGstr2B()
         {
             Dictionary<string, object> result = _tally.Post("/api/gstr2b/update", "{\"tallyPort\":" + _tally.TallyPort + ",\"company\":\"" + Acme + "\",\"updates\":[{\"voucherNumber\":\"PV-2\",\"voucherType\":\"Purchase\",\"oldDate\":\"2025-07-05\",\"newReference\":\"SS/150A\",\"newDate\":\"2025-07-04\"}]}");
             Assert.Equal(new object[] { true, 1 }, new[] { result["success"], result["altered"] });

@@ -21,7 +21,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J17_TransfersUsersIntoOtherCompanies()
+        public void TransfersUsersIntoOtherCompanies()
         {
             Dictionary<string, object> answer = _connector.Post("/api/users/transfer", "{\"tallyPort\":" + _connector.TallyPort + ",\"targetCompanies\":[\"Acme Exports LLP\",\"ACME RETAIL\"]," +
                 "\"users\":[{\"userName\":\"ravi\",\"password\":\"r1\",\"userRole\":\"accountant\",\"allowBrowserAccess\":true},{\"userName\":\"meena\",\"password\":\"m1\",\"userRole\":\"Owner\"}]}");
@@ -33,7 +33,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J18_ScansALedgersVouchersAndMovesOneToAnotherLedger()
+        public void ScansALedgersVouchersAndMovesOneToAnotherLedger()
         {
             Dictionary<string, object> row = Rows("/api/ledger-replace/scan", "20250601", "20250630", ",\"sourceLedger\":\"hdfc bank\"")[0];
             Assert.Equal(true, row["eligible"]);
@@ -47,7 +47,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J19_FindsDuplicateVouchersAndRemovesACopy()
+        public void FindsDuplicateVouchersAndRemovesACopy()
         {
             List<Dictionary<string, object>> rows = Rows("/api/duplicates/scan", "20250401", "20250430", string.Empty);
             Assert.Equal(2, rows.Count);

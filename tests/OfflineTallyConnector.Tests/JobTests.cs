@@ -16,7 +16,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J1_ServesThePageAndAnswersPreflight()
+        public void ServesThePageAndAnswersPreflight()
         {
             HttpResult page = _connector.Send("GET", "/");
             Assert.Equal(200, page.Status);
@@ -29,7 +29,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J2_DetectsTallyAndListsItsCompanies()
+        public void DetectsTallyAndListsItsCompanies()
         {
             Dictionary<string, object> current = _connector.Post("/api/tally/detect", "{\"tallyPort\":" + _connector.TallyPort + "}");
             Assert.Equal(_connector.TallyPort, current["port"]);
@@ -41,7 +41,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J3_ReadsTheLicenceSerial()
+        public void ReadsTheLicenceSerial()
         {
             Dictionary<string, object> licence = _connector.Post("/api/tally/license", "{\"tallyPort\":" + _connector.TallyPort + "}");
             Assert.Equal(new object[] { "790055501" }, ((ArrayList)licence["serials"]).ToArray());
@@ -49,7 +49,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J4_SavesAndLoadsACompanyLedgerConfiguration()
+        public void SavesAndLoadsACompanyLedgerConfiguration()
         {
             Dictionary<string, object> saved = _connector.Post("/api/company-config/save", "{\"company\":\" Acme Traders Pvt. Ltd. \",\"config\":{\"igstLedger\":\"IGST Input\",\"rates\":[5,18]}}");
             Assert.StartsWith(ConnectorFixture.DataFolder, (string)saved["folder"]);

@@ -26,7 +26,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J15_ListsFilingStatusAndRefreshesEveryGstinPartyInTheBackground()
+        public void ListsFilingStatusAndRefreshesEveryGstinPartyInTheBackground()
         {
             ArrayList rows = (ArrayList)_connector.Post("/api/gst-filing/status", Body(string.Empty))["rows"];
             Assert.Equal(new object[] { "Gupta & Sons", "Patel Traders", "Sharma Stores", "Verma Agencies" }, rows.Cast<Dictionary<string, object>>().Select(row => row["partyName"]).ToArray());
@@ -43,7 +43,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J5_ReadsCurrentAndComparativeNceSnapshots()
+        public void ReadsCurrentAndComparativeNceSnapshots()
         {
             Dictionary<string, object> result = _connector.Post("/api/nce/financials", "{\"tallyPort\":" + _connector.TallyPort +
                 ",\"currentCompany\":\"Acme Traders Pvt. Ltd.\",\"currentFromDate\":\"2025-04-01\",\"currentToDate\":\"2026-03-31\",\"comparativeFromDate\":\"20250401\",\"comparativeToDate\":\"20250430\"}");
@@ -55,7 +55,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J16_ExportsATrialBalanceAsExcelAndPdf()
+        public void ExportsATrialBalanceAsExcelAndPdf()
         {
             HttpResult excel = _connector.Send("POST", "/api/ca-report", Report("Trial Balance", "xls", true));
             Assert.Equal("application/vnd.ms-excel", excel.Headers["Content-Type"]);

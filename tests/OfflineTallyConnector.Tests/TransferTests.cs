@@ -27,7 +27,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J20_CopiesMappedVouchersIntoTheTargetOnce()
+        public void CopiesMappedVouchersIntoTheTargetOnce()
         {
             ArrayList rows = (ArrayList)_connector.Post("/api/intercompany/preview", Transfer(SalesToPurchase))["rows"];
             Assert.Equal(new object[] { 101, 102 }, Field(rows, "id"));
@@ -44,7 +44,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J21_CopiesABankLedgersTransactionsCreatingTheTargetBankLedger()
+        public void CopiesABankLedgersTransactionsCreatingTheTargetBankLedger()
         {
             const string banks = "\"bankMappings\":[{\"sourceLedger\":\"HDFC Bank\",\"targetLedger\":\"HDFC Bank\",\"selected\":true,\"createIfMissing\":true}]";
             Dictionary<string, object> preview = _connector.Post("/api/bank-transfer/preview", Transfer(banks));
@@ -63,7 +63,7 @@ namespace OfflineTallyConnector.Tests
         }
 
         [Fact]
-        public void J22_PostsBankStatementRowsAsPaymentReceiptAndContra()
+        public void PostsBankStatementRowsAsPaymentReceiptAndContra()
         {
             Dictionary<string, object> posted = _connector.Post("/api/bank/post", Statement("Rent", "\"cashLedger\":\"Cash\",\"transactions\":[" +
                 "{\"date\":\"2024-05-02\",\"reference\":\"CHQ 11\",\"narration\":\"Rent\",\"debit\":1200},{\"date\":\"03/05/2024\",\"credit\":800}," +
