@@ -65,7 +65,8 @@ namespace OfflineTallyConnector {
         }
 
         private static String QuoteProcessArgument(String value) {
-            return "\"" + (value ?? String.Empty).Replace("\"", "\\\"") + "\"";
+            // Backslashes before a quote, and at the end before the closing quote, are doubled.
+            return "\"" + Regex.Replace(Regex.Replace(value ?? String.Empty, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"";
         }
 
         private static String LastUsefulLine(String value) {

@@ -96,6 +96,8 @@ namespace OfflineTallyConnector.Tests
             Assert.Equal("Sharma Textiles", job["company"]);
             Assert.Equal(new object[] { "01_Masters.xml", "02_Vouchers_2023.xml", "02_Vouchers_2024.xml" },
                 ((ArrayList)((Dictionary<string, object>)job["result"])["files"]).ToArray());
+            // A folder path that ends with a backslash reaches the converter as one argument.
+            Assert.Equal("completed", _busy.Convert(_busy.Folder("ends-with-backslash\\", 2023, "LEDGER|Verma Hardware|Sundry Creditors\n"), "2023")["state"]);
         }
 
         [Fact]
