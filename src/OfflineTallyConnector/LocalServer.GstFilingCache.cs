@@ -147,10 +147,13 @@ namespace OfflineTallyConnector
             {
                 EnsureGstLiveCacheLoaded();
                 GstLiveCacheEntry cached;
+                DateTime updatedAt;
+                // The rows' own update time: a later lookup that fails moves attemptedAt but not the rows.
                 if (GstLiveCache.TryGetValue(key, out cached) &&
                     cached.rows != null &&
                     cached.rows.Count > 0 &&
-                    DateTime.UtcNow - cached.attemptedAt < TimeSpan.FromHours(12))
+                    DateTime.TryParse(cached.rows[0].lastUpdatedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out updatedAt) &&
+                    DateTime.UtcNow - updatedAt.ToUniversalTime() < TimeSpan.FromHours(12))
                 {
                     rows = new List<GstFilingStatusRow>(cached.rows);
                     return true;

@@ -31,6 +31,9 @@ namespace OfflineTallyConnector.Tests
             ArrayList rows = (ArrayList)_connector.Post("/api/gst-filing/status", Body(string.Empty))["rows"];
             Assert.Equal(new object[] { "Gupta & Sons", "Patel Traders", "Sharma Stores", "Verma Agencies" }, rows.Cast<Dictionary<string, object>>().Select(row => row["partyName"]).ToArray());
 
+            // Patel Traders' rows, cached 13 hours ago, stay stale when the new lookup fails.
+            ((IDictionary)typeof(LocalServer).GetField("GstLiveCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["Acme Traders Pvt. Ltd.|24AAGFP3456N1Z1"] = new GstLiveCacheEntry { attemptedAt = DateTime.UtcNow.AddHours(-13),
+                rows = new List<GstFilingStatusRow> { new GstFilingStatusRow { partyName = "Patel Traders", gstin = "24AAGFP3456N1Z1", returnType = "GSTR-1", returnPeriod = "032025", status = "Filed", lastUpdatedAt = DateTime.UtcNow.AddHours(-13).ToString("o") } } };
             Dictionary<string, object> first = Refresh();
             Assert.Equal(new object[] { "completed", 4, 3, 0, 1 }, new[] { first["state"], first["total"], first["updated"], first["cached"], first["failed"] });
             Assert.Equal(new object[] { "Patel Traders: The GST portal returned no filing details." }, ((ArrayList)first["failures"]).ToArray());
