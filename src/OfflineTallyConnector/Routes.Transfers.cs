@@ -82,9 +82,8 @@ namespace OfflineTallyConnector
                 return;
             }
             ImportResult result;
-            try { result = TallyXml.ParseImportResult(import()); }
+            try { result = TallyXml.ParseImportResult(import()); if (result.Created > 0) PostingJournal.Append(signature, company, rows, result.Created); }
             finally { if (begun) PostingJournal.End(signature); }
-            if (result.Created > 0) PostingJournal.Append(signature, company, rows, result.Created);
             WriteJson(stream, 200, ImportAnswer(result));
         }
 
